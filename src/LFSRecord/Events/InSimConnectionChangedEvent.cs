@@ -1,0 +1,8 @@
+using Microsoft.Practices.Composite.Presentation.Events;
+
+namespace LFSRecord2.Events
+{
+	public class InSimConnectionChangedEvent : CompositePresentationEvent<bool>  {
+		public InSimConnectionChangedEvent() { }
+	}
+}

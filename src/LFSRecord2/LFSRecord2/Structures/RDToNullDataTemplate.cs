@@ -1,0 +1,21 @@
+namespace LFSRecord2.Structures
+{
+    public class RDToNullDataTemplate
+    {
+        public int FrameThinning { get; set; }
+
+        /// <summary>
+        /// Close RenderData Replay Layer
+        /// </summary>
+        public bool CloseRDLayer { get; set; }
+
+        public RDToNullDataTemplate() : this(0, true)
+        { }
+
+        public RDToNullDataTemplate(int frameThinning, bool closeRDLayer)
+        {
+            FrameThinning = frameThinning;
+            CloseRDLayer = closeRDLayer;
+        }
+    }
+}

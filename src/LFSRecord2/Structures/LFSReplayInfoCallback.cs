@@ -1,0 +1,4 @@
+namespace LFSRecord2.Structures
+{
+    public delegate void LFSReplayInfoCallback(LFSReplaySectionInfo LFSRinfo);
+}

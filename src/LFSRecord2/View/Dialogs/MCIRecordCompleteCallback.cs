@@ -1,0 +1,4 @@
+namespace LFSRecord2.View.Dialogs
+{
+    public delegate void MCIRecordCompleteCallback();
+}

@@ -1,0 +1,28 @@
+using System;
+using System.Windows;
+using System.Windows.Input;
+
+namespace LFSRecord2.View.Dialogs
+{
+	/// <summary>
+	/// Interaction logic for RDToNullDialogBox.xaml
+	/// </summary>
+	public partial class RDToNullDialogBox : Window
+	{
+		public RDToNullDialogBox()
+		{
+			InitializeComponent();
+		}
+
+		private void OKButton_Click(object sender, RoutedEventArgs e)
+		{		
+			double temp = 0;
+			
+			if (!Double.TryParse(this.FrameThinningValue.Text, out temp))
+			{
+				Keyboard.Focus(this.FrameThinningValue);
+			}
+			else DialogResult = true;
+		}
+	}
+}

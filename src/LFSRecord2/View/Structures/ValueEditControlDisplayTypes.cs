@@ -1,0 +1,9 @@
+namespace LFSRecord2.View.Structures
+{
+    public enum ValueEditControlDisplayTypes
+    {
+        Plain,
+        Timestamp,
+        FrameTimestamp
+    }
+}

@@ -1,0 +1,106 @@
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Data;
+using System.Windows.Media;
+using System.Windows.Media.Media3D;
+using LFSRecord2.Model;
+
+namespace LFSRecord2.View.ThreeD
+{
+    public class Null3DObject : DependencyObject, INotifyPropertyChanged
+    {
+
+        public ModelVisual3D NullModelView { get; set; }
+        public CompLayerBase Layer { get; set; }
+
+        private GeometryModel3D NullModelGeometry;
+
+        public static readonly DependencyProperty DoneUpdatingCurrentValuesProperty = DependencyProperty.Register("DoneUpdatingCurrentValues", typeof(bool), typeof(Null3DObject),new FrameworkPropertyMetadata(OnDoneUpdatingCurrentValuesChanged));
+        public bool DoneUpdatingCurrentValues
+        {
+            get { return (bool)GetValue(DoneUpdatingCurrentValuesProperty); }
+            set { SetValue(DoneUpdatingCurrentValuesProperty, value); }
+        }
+
+        private static void OnDoneUpdatingCurrentValuesChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            Null3DObject obj = (Null3DObject)d;
+            if (obj.Layer.LayerType == CompLayerTypes.Null)
+            {
+                obj.ApplyTransform();
+            }
+        }
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        protected virtual void OnPropertyChanged(string propertyName)
+        {
+            PropertyChangedEventHandler handler = PropertyChanged;
+            if(handler != null)
+            {
+                var e = new PropertyChangedEventArgs(propertyName);
+                handler(this, e);
+            }
+        }
+
+        public Null3DObject(CompLayerBase layer)
+        {
+            NullModelView = new ModelVisual3D();
+            Layer = layer;
+            Binding binding = new Binding("DoneUpdatingCurrentValues");
+            binding.Source = Layer;
+            BindingOperations.SetBinding(this, DoneUpdatingCurrentValuesProperty, binding);
+
+            MeshGeometry3D geometry = new MeshGeometry3D();
+            Point3D p0 = new Point3D();
+            Point3D p1 =new Point3D(100,0,0);
+            Point3D p2 = new Point3D(100, 0, 100);
+            Point3D p3 = new Point3D(0, 0, 100);
+            geometry.Positions.Add(p0);
+            geometry.Positions.Add(p1);
+            geometry.Positions.Add(p2);
+            geometry.Positions.Add(p3);
+
+
+            geometry.TriangleIndices.Add(0);
+            geometry.TriangleIndices.Add(1);
+            geometry.TriangleIndices.Add(2);
+            geometry.TriangleIndices.Add(0);
+            geometry.TriangleIndices.Add(2);
+            geometry.TriangleIndices.Add(3);
+
+            geometry.Normals.Add(CalculateNormal(p0, p1, p2));
+            geometry.Normals.Add(CalculateNormal(p0, p2, p3));
+
+            MaterialGroup mat = new MaterialGroup();
+            mat.Children.Add(new DiffuseMaterial(Brushes.Black));
+            mat.Children.Add(new EmissiveMaterial(Brushes.Red));
+            NullModelGeometry = new GeometryModel3D(geometry,mat);
+            NullModelGeometry.BackMaterial = mat;
+            NullModelView.Content = NullModelGeometry;
+        }
+        private static Vector3D CalculateNormal(Point3D p0, Point3D p1, Point3D p2)
+        {
+            Vector3D v0 = new Vector3D(p1.X - p0.X, p1.Y - p0.Y, p1.Z - p0.Z);
+            Vector3D v1 = new Vector3D(p2.X - p1.X, p2.Y - p1.Y, p2.Z - p1.Z);
+
+            return Vector3D.CrossProduct(v0, v1);
+        }
+
+        // Apply current transform values to null object.
+        public void ApplyTransform()
+        {
+            CompLayerNull layer = (CompLayerNull)Layer;
+            Point3D nullPOI = new Point3D(((CompLayerPropertyPoint3D)layer.Properties[0]).CurrentXValue, ((CompLayerPropertyPoint3D)layer.Properties[0]).CurrentYValue, ((CompLayerPropertyPoint3D)layer.Properties[0]).CurrentZValue);
+            Transform3DGroup t3DGroup = new Transform3DGroup();
+            // Apply in reverse order
+            t3DGroup.Children.Add(new ScaleTransform3D(((CompLayerPropertyPoint3D)layer.Properties[2]).CurrentXValue, ((CompLayerPropertyPoint3D)layer.Properties[2]).CurrentYValue, ((CompLayerPropertyPoint3D)layer.Properties[2]).CurrentZValue, nullPOI.X, nullPOI.Y, nullPOI.Z));
+            t3DGroup.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 2, 0), ((CompLayerPropertyDouble)layer.Properties[5]).CurrentValue), nullPOI.X, nullPOI.Y, nullPOI.Z));
+            t3DGroup.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 0, 2), -((CompLayerPropertyDouble)layer.Properties[6]).CurrentValue), nullPOI.X, nullPOI.Y, nullPOI.Z));
+            t3DGroup.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(2, 0, 0), ((CompLayerPropertyDouble)layer.Properties[4]).CurrentValue), nullPOI.X, nullPOI.Y, nullPOI.Z));
+            t3DGroup.Children.Add(new TranslateTransform3D(((CompLayerPropertyPoint3D)layer.Properties[1]).CurrentXValue - nullPOI.X, -((CompLayerPropertyPoint3D)layer.Properties[1]).CurrentYValue - nullPOI.Y, ((CompLayerPropertyPoint3D)layer.Properties[1]).CurrentZValue - nullPOI.Z));
+            
+            NullModelGeometry.Transform = t3DGroup;
+        }
+    }
+}
