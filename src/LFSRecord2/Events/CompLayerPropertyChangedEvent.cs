@@ -5,11 +5,11 @@ using LFSRecord2.Model;
 using LFSRecord2.Structures;
 using System.Windows.Media.Media3D;
 using System.Windows;
-using LFSRecord2.Model.RenderObjects;
-using LFSRecord2.Model.Resources;
 
 namespace LFSRecord2.Events
 {
+    public class CompLayerPropertyChangedEvent : CompositePresentationEvent<CompLayerPropertyChangedEventArgs> { }
+
     public class FPSChangedEvent : CompositePresentationEvent<byte>
     {
         public FPSChangedEvent() : base()

@@ -1,0 +1,6 @@
+using Microsoft.Practices.Composite.Presentation.Events;
+
+namespace LFSRecord2.Events
+{
+    public class TrackChangedEvent : CompositePresentationEvent<string> { }
+}
