@@ -365,7 +365,7 @@ namespace LFSRecord2.Model
                         }
                         prevKey = currKey;
                     }
-                    if ((prevKey.Options & KeyFrameOptions.Hold) > 0)
+                    if ((prevKey.Options & CustomKeyFrameOptions.Hold) > 0)
                     {
                         return prevKey.Value;
                     }
@@ -476,7 +476,7 @@ namespace LFSRecord2.Model
                         continue;
                     }
 
-                    if ((prevKey.Options & KeyFrameOptions.Hold) > 0)
+                    if ((prevKey.Options & CustomKeyFrameOptions.Hold) > 0)
                     {
                         int diff = (currKey.FrameNum - prevKey.FrameNum);
                         temp = new Point3DFrameCacheObject[diff];
@@ -553,12 +553,12 @@ namespace LFSRecord2.Model
                 if (kf.KeyFrameIndex == 0)
                 {
                     kf2 = (CustomPoint3DKeyFrame)this.KeyFrames[1];
-                    if ((kf.Options & KeyFrameOptions.AutoBezier) > 0)
+                    if ((kf.Options & CustomKeyFrameOptions.AutoBezier) > 0)
                     {
                         vec1 = new Vector3D(kf.Value.X - kf2.Value.X, kf.Value.Y - kf2.Value.Y, kf.Value.Z - kf2.Value.Z);
                         AutoBezierCoreSetControls(kf, vec1);
                     }
-                    if ((kf2.Options & KeyFrameOptions.AutoBezier) > 0)
+                    if ((kf2.Options & CustomKeyFrameOptions.AutoBezier) > 0)
                     {
                         if (kf2.KeyFrameIndex == KeyFrames.Count - 1)
                         {
@@ -575,12 +575,12 @@ namespace LFSRecord2.Model
                 else
                 {
                     kf2 = (CustomPoint3DKeyFrame)KeyFrames[kf.KeyFrameIndex - 1];
-                    if ((kf.Options & KeyFrameOptions.AutoBezier) > 0)
+                    if ((kf.Options & CustomKeyFrameOptions.AutoBezier) > 0)
                     {
                         vec1 = new Vector3D(kf2.Value.X - kf.Value.X, kf2.Value.Y - kf.Value.Y, kf2.Value.Z - kf.Value.Z);
                         AutoBezierCoreSetControls(kf, vec1);
                     }
-                    if ((kf2.Options & KeyFrameOptions.AutoBezier) > 0)
+                    if ((kf2.Options & CustomKeyFrameOptions.AutoBezier) > 0)
                     {
                         if (kf2.KeyFrameIndex == 0)
                         {
@@ -598,7 +598,7 @@ namespace LFSRecord2.Model
             else
             {
                 kf2 = (CustomPoint3DKeyFrame)KeyFrames[kf.KeyFrameIndex - 1];
-                if ((kf2.Options & KeyFrameOptions.AutoBezier) > 0)
+                if ((kf2.Options & CustomKeyFrameOptions.AutoBezier) > 0)
                 {
                     if (kf2.KeyFrameIndex == 0)
                     {
@@ -612,7 +612,7 @@ namespace LFSRecord2.Model
                     AutoBezierCoreSetControls(kf2, vec1);
                 }
                 kf2 = (CustomPoint3DKeyFrame)KeyFrames[kf.KeyFrameIndex + 1];
-                if ((kf2.Options & KeyFrameOptions.AutoBezier) > 0)
+                if ((kf2.Options & CustomKeyFrameOptions.AutoBezier) > 0)
                 {
                     if (kf2.KeyFrameIndex == KeyFrames.Count - 1)
                     {
@@ -683,7 +683,7 @@ namespace LFSRecord2.Model
             {
                 kf = (CustomPoint3DKeyFrame)sender;
                 AutoBezierCore(kf);
-                if ((kf.Options & KeyFrameOptions.AutoBezier) > 0)
+                if ((kf.Options & CustomKeyFrameOptions.AutoBezier) > 0)
                 {
                     if (kf.KeyFrameIndex > 0)
                     {

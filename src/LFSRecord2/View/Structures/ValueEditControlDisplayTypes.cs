@@ -1,4 +1,4 @@
-namespace LFSRecord2.View.Structures
+namespace LFSRecord2.View.TimelineStructures
 {
     public enum ValueEditControlDisplayTypes
     {

@@ -103,7 +103,7 @@ namespace LFSRecord2.Model
             // ok the file is loaded, find the player:
             ReplayPlayerData thisPlayerData = repObj.RData.GetPlayerByIndex(rdIdent.PlayerIndex);
             
-            if (thisPlayerData.PlayerName != rdIdent.PlayerName)
+            if (thisPlayerData == null || thisPlayerData.PlayerName != rdIdent.PlayerName)
             {
                 // the name doesnt match, maybe the index is incorrect, so try to find it by name instead, and if no match returnn null:
                 int newIndex = repObj.RData.GetPlayerIndexByName(rdIdent.PlayerName);
