@@ -3,9 +3,7 @@ using System.IO;
 using System.Text;
 
 using LFSRecord2.Misc;
-using LFSRecord2.Media;
 using LFSRecord2.View.TimelineStructures;
-using LFSRecord2.View.Info;
 using LFSRecord2.Model.Media;
 
 using System.Windows.Media.Media3D;

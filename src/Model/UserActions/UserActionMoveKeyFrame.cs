@@ -22,6 +22,7 @@ namespace LFSRecord2.Model.UserActions
                     break;
                 }
             }
+            LfsRecordController.project.SortKeyFrames(LfsRecordController.project.Layers[this.LayerIndex].Properties[this.PropertyIndex]);
 
             LfsRecordController.project.Layers[this.LayerIndex].UpdatedCurrentValues = CompLayerPropertyUpdateTypes.All;
         }
@@ -36,6 +37,7 @@ namespace LFSRecord2.Model.UserActions
                     break;
                 }
             }
+            LfsRecordController.project.SortKeyFrames(LfsRecordController.project.Layers[this.LayerIndex].Properties[this.PropertyIndex]);
 
             LfsRecordController.project.Layers[this.LayerIndex].UpdatedCurrentValues = CompLayerPropertyUpdateTypes.All;
         }
