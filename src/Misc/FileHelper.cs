@@ -89,7 +89,7 @@ namespace LFSRecord2.Misc
         public string DeviceName;
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
         public string DeviceString;
-        public int StateFlags;
+        public DevicesInfo.DisplayDeviceStateFlags StateFlags;
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
         public string DeviceID;
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
@@ -97,7 +97,7 @@ namespace LFSRecord2.Misc
         public DisplayDevice(int stateFlags)
         {
             cb = 0;
-            StateFlags = stateFlags;
+            StateFlags = (DevicesInfo.DisplayDeviceStateFlags)stateFlags;
             DeviceName = new string(' ', 32);
             DeviceString = new string(' ', 128);
             DeviceID = new string(' ', 128);

@@ -4,7 +4,6 @@ using InSimDotNet;
 using InSimDotNet.Packets;
 using LFSRecord2.Events;
 using LFSRecord2.Misc;
-using LFSRecord2.Events.ProjectSettings;
 
 namespace LFSRecord2.Model
 {
@@ -62,7 +61,7 @@ namespace LFSRecord2.Model
       Wind = sta.Wind;
 
       //broadcast that this track has been changed
-      string trackName = LfsHelper.ShortToLongTrack(Track);
+      string trackName = (Track != null && Track.Length > 1) ? LfsHelper.ShortToLongTrack(Track) : "";
       if (trackName.Length > 0)
       {
         if (bChangedTrack)

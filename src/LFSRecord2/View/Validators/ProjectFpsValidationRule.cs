@@ -4,7 +4,7 @@ using System.Windows.Controls;
 
 namespace LFSRecord2.View.Validators
 {
-	class ProjectFpsValidationRule : ValidationRule
+	public class ProjectFpsValidationRule : ValidationRule
 	{
 		public int MinFps
 		{
