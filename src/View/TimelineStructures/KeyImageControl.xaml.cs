@@ -11,6 +11,7 @@ using LFSRecord2.Model.UserActions;
 using LFSRecord2.Structures;
 using LFSRecord2.View.Converters;
 using LFSRecord2.View.Dialogs;
+using BitmapCache = LFSRecord2.Structures.BitmapCache;
 
 namespace LFSRecord2.View.TimelineStructures
 {

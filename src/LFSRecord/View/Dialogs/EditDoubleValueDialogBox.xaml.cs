@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Windows;
 using System.Windows.Input;
 
@@ -35,7 +36,7 @@ namespace LFSRecord2.View.Dialogs
 		private void okButton_Click(object sender, RoutedEventArgs e)
 		{
 			double value = 0d;
-			if (!double.TryParse(doubleValue.Text, out value))
+			if (!double.TryParse(doubleValue.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
 			{
 				Keyboard.Focus(doubleValue);
 				return;

@@ -272,7 +272,7 @@ namespace LFSRecord2.View.TimelineStructures
             {
                 e.Handled = true;
                 
-                StackPanel parentPanel = (StackPanel)this.Parent;
+                Panel parentPanel = (Panel)this.Parent;
                 if (parentPanel.Children.Count > 1) // if only one child, tab does nothing
                 {
                     // shortcut the toggling between dual keyframes, because focusing doesn't work for this control... ahem
