@@ -20,7 +20,7 @@ namespace LFSRecord2.Misc
 		public EndianMemoryMappedFile(string path, EndianTypes endian) {
 			_mmf = MemoryMappedFile.CreateFromFile(path);
 			CreateViewAccessor();
-			IsLittleEndian = endian == EndianTypes.Little;
+			IsLittleEndian = endian == EndianTypes.LittleEndian;
 		}
 
 		// Destructor

@@ -151,5 +151,18 @@ namespace LFSRecord2.ViewModel
 				SetValue(ViewportViewModel.CurrentFrameProperty, e.NewFrameIndex);
 			}
 		}
+
+		/// <summary>
+		/// Stops listening to the events the constructor subscribed to
+		/// </summary>
+		/// <param name="disposing">Whether the object is being disposed</param>
+		protected override void Dispose(bool disposing)
+		{
+			ServicesFactory.EventService.GetEvent<WorldCamChangedEvent>().Unsubscribe(this.OnWorldCamChanged);
+			ServicesFactory.EventService.GetEvent<FrameIndexChangedEvent>().Unsubscribe(this.OnCurrentFrameChanged);
+			ServicesFactory.EventService.GetEvent<TrackChangedEvent>().Unsubscribe(this.OnTrackChanged);
+
+			base.Dispose(disposing);
+		}
 	}
 }

@@ -22,7 +22,7 @@ namespace LFSRecord2.View.ThreeD
 			NumTris = numTris;
 
 			Points = new Point3D[NumPoints];
-			Tris = new int[NumTris];
+			Tris = new int[NumTris * 3];
 		}
 
 		public void setObjectColor(Color col)

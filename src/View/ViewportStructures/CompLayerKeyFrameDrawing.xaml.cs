@@ -202,7 +202,7 @@ namespace LFSRecord2.View.ViewportStructures
 		public void ViewportViewChangedHandler(ViewportViews newView)
 		{
 			CurrentView = newView;
-			if (CurrentView == ViewportViews.Custom) return;
+			if (CurrentView == ViewportViews.ThreeD) return;
 			redraw();
 		}
 

@@ -31,7 +31,7 @@ namespace LFSRecord2.View.ViewportStructures
         {
             CompLayerLookCameraViewObject target = (CompLayerLookCameraViewObject)d;
             CompLayerLookCamera layer = (CompLayerLookCamera)target.DataContext;
-            if (layer.UpdatedCurrentValues == CompLayerPropertyUpdateTypes.None || target.CurrentView == ViewportViews.Center)
+            if (layer.UpdatedCurrentValues == CompLayerPropertyUpdateTypes.None || target.CurrentView == ViewportViews.ThreeD)
                 return;
 
             if(layer.HasParentLayer)
@@ -153,7 +153,7 @@ namespace LFSRecord2.View.ViewportStructures
         public void ViewportViewChangedHandler(ViewportViewChangedEventArgs e)
         {
             CurrentView = e.View;
-            if (CurrentView != ViewportViews.Center)
+            if (CurrentView != ViewportViews.ThreeD)
             {
                 redraw();
                 DrawSubRectangles(PositionSubFrameRectangles, PositionPointCache);
@@ -278,7 +278,7 @@ namespace LFSRecord2.View.ViewportStructures
                 viewTransformMatrix = dataContext.GetParentedTransformMatrixAtFrame(LfsRecordController.FrameIndex, false);
             }
             viewTransformMatrix = Matrix3D.Multiply(viewTransformMatrix, LfsRecordController.ViewTransformMatrix);
-            Point3D poiTransformed = viewTransformMatrix.Transform(((CompLayerPropertyPoint3D)dataContext.Properties[1]).GetValueAtFrame(LfsRecordController.FrameIndex));
+            Point3D poiTransformed = viewTransformMatrix.Transform((Point3D)((CompLayerPropertyPoint3D)dataContext.Properties[1]).GetValueAtFrame(LfsRecordController.FrameIndex));
 
             crosshairTransform = new TransformGroup();
             crosshairTransform.Children.Add(new ScaleTransform(1d / Scale, 1d / Scale));

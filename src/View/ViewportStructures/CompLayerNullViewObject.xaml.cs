@@ -44,7 +44,7 @@ namespace LFSRecord2.View.ViewportStructures
 
 			if (redrawKF == false)
 			{
-				if (m.UpdatedCurrentValues == CompLayerPropertyUpdateTypes.None || v.CurrentView == ViewportViews.Top)
+				if (m.UpdatedCurrentValues == CompLayerPropertyUpdateTypes.None || v.CurrentView == ViewportViews.ThreeD)
 					return;
 			}
 
@@ -159,7 +159,7 @@ namespace LFSRecord2.View.ViewportStructures
 		{
 			CurrentView = e.View;
 
-			if (CurrentView != ViewportViews.Top)
+			if (CurrentView != ViewportViews.ThreeD)
 			{
 				redraw();
 				DrawSubRectangles();

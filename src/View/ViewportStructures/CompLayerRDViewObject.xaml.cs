@@ -31,7 +31,7 @@ namespace LFSRecord2.View.ViewportStructures
             bool layerHasParent = layer.HasParentLayer;
             if (!layerHasParent)
             {
-                if ((layer.UpdatedCurrentValues == false) || (view.CurrentView == ViewportViews.Look))
+                if ((layer.UpdatedCurrentValues == CompLayerPropertyUpdateTypes.None) || (view.CurrentView == ViewportViews.ThreeD))
                     return;
             }
 
@@ -110,7 +110,7 @@ namespace LFSRecord2.View.ViewportStructures
         public void ViewportViewChangedHandler(ViewportViewChangedEventArgs e)
         {
             CurrentView = e.View;
-            if (CurrentView != ViewportViews.Look)
+            if (CurrentView != ViewportViews.ThreeD)
                 redraw();
         }
 

@@ -17,7 +17,6 @@ using LFSRecord2.Model;
 using LFSRecord2.Structures;
 using System.Windows.Media.Imaging;
 using LFSRecord2.Misc;
-using LFSRecord2.Animation3D;
 
 namespace LFSRecord2.View
 {
@@ -127,12 +126,7 @@ namespace LFSRecord2.View
 
 		private void ViewportView_Loaded(object sender, RoutedEventArgs e)
 		{
-			Binding binding = new Binding("CurrentTrack");
-			binding.Mode   = BindingMode.OneWay;
-			binding.Source = (ViewModel.ViewportViewModel)DataContext;
-			SetBinding(CurrentTrackProperty, binding);
-
-			binding        = new Binding("WorldCam");
+			Binding binding = new Binding("WorldCam");
 			binding.Mode   = BindingMode.OneWay;
 			binding.Source = (ViewModel.ViewportViewModel)DataContext;
 			SetBinding(WorldCamProperty, binding);
@@ -155,6 +149,12 @@ namespace LFSRecord2.View
 
 			Setup3DView();
 			Setup2DView();
+
+			// Bind the track last: a track already set calls SetNewTrack, which needs the views set up
+			binding        = new Binding("CurrentTrack");
+			binding.Mode   = BindingMode.OneWay;
+			binding.Source = (ViewModel.ViewportViewModel)DataContext;
+			SetBinding(CurrentTrackProperty, binding);
 		}
 		
 		private void AllLayers_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
@@ -179,7 +179,7 @@ namespace LFSRecord2.View
 					{
 						var tempLayer3DObj = new ThreeD.Layer3DObject(tempNewLayer);
 
-						_mvLayerObjects.Add(tempLayer3DObj);
+						_mvLayerObjects.Insert(e.NewStartingIndex, tempLayer3DObj);
 						if ((tempNewLayer.LayerType == CompLayerTypes.Null) || (tempNewLayer.LayerType == CompLayerTypes.ReplayData))
 						{
 							vp3D.Children.Add(tempLayer3DObj.LayerModelView);
@@ -272,7 +272,7 @@ namespace LFSRecord2.View
 
 		public void SetNewTrack()
 		{
-			if (CurrentTrack.Length == 0) { return; }
+			if (string.IsNullOrEmpty(CurrentTrack)) { return; }
 
 			_trackMeshImportWorker.RunWorkerAsync();
 
@@ -517,7 +517,7 @@ namespace LFSRecord2.View
 						var keyFrame = key != null ? key.KeyFrameIndex : -1;
 
 						LfsRecordController.RecordUserAction(
-							new UserActions.UserActionKeyFramePoint3DValueChanged
+							new Model.UserActions.UserActionKeyFramePoint3DValueChanged
 							{
 								LayerIndex = tempLayer.LayerIndex, PropertyIndex = currentPos.PropertyIndex, KeyFrameIndex = keyFrame,
 								ValueOffset = Point3D.Subtract(currentPos3D, _origCam.Position)
@@ -532,7 +532,7 @@ namespace LFSRecord2.View
 						var keyFrame = key != null ? key.KeyFrameIndex : -1;
 
 						LfsRecordController.RecordUserAction(
-							new UserActions.UserActionKeyFramePoint3DValueChanged
+							new Model.UserActions.UserActionKeyFramePoint3DValueChanged
 							{
 								LayerIndex = tempLayer.LayerIndex, PropertyIndex = currentLookAt.PropertyIndex, KeyFrameIndex = keyFrame,
 								ValueOffset = Point3D.Subtract(currentLookAt3D, _origCam.LookAt)
@@ -556,7 +556,7 @@ namespace LFSRecord2.View
 						var keyFrame = key != null ? key.KeyFrameIndex : -1;
 
 						LfsRecordController.RecordUserAction(
-							new UserActions.UserActionKeyFramePoint3DValueChanged
+							new Model.UserActions.UserActionKeyFramePoint3DValueChanged
 							{
 								LayerIndex = tempLayer.LayerIndex, PropertyIndex = currentPos.PropertyIndex, KeyFrameIndex = keyFrame,
 								ValueOffset = Point3D.Subtract(currentPos3D, _origCam.Position)
@@ -569,7 +569,7 @@ namespace LFSRecord2.View
 						var keyFrame = key != null ? key.KeyFrameIndex : -1;
 
 						LfsRecordController.RecordUserAction(
-							new UserActions.UserActionKeyFrameDoubleValueChanged
+							new Model.UserActions.UserActionKeyFrameDoubleValueChanged
 							{
 								LayerIndex = tempLayer.LayerIndex, PropertyIndex = currentHeading.PropertyIndex, KeyFrameIndex = keyFrame,
 								ValueOffset = currentHeading.CurrentValue - _origCam.Heading
@@ -582,7 +582,7 @@ namespace LFSRecord2.View
 						var keyFrame = key != null ? key.KeyFrameIndex : -1;
 
 						LfsRecordController.RecordUserAction(
-							new UserActions.UserActionKeyFrameDoubleValueChanged
+							new Model.UserActions.UserActionKeyFrameDoubleValueChanged
 							{
 								LayerIndex = tempLayer.LayerIndex, PropertyIndex = currentPitch.PropertyIndex, KeyFrameIndex = keyFrame,
 								ValueOffset = currentPitch.CurrentValue - _origCam.Pitch

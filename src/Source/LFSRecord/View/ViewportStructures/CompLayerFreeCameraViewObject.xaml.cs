@@ -36,7 +36,7 @@ namespace LFSRecord2.View.ViewportStructures
             CompLayerFreeCameraViewObject viewObj = (CompLayerFreeCameraViewObject)d;
             CompLayerFreeCamera layer = (CompLayerFreeCamera)viewObj.DataContext;
 
-            if (layer.UpdatedCurrentValues == CompLayerPropertyUpdateTypes.None || viewObj.CurrentView == ViewportViews.FreeCamera)
+            if (layer.UpdatedCurrentValues == CompLayerPropertyUpdateTypes.None || viewObj.CurrentView == ViewportViews.ThreeD)
             {
                 return;
             }
@@ -171,7 +171,7 @@ namespace LFSRecord2.View.ViewportStructures
         {
             CurrentView = e.View;
 
-            if (CurrentView != ViewportViews.FreeCamera)
+            if (CurrentView != ViewportViews.ThreeD)
             {
                 redraw();
                 DrawSubRectangles(PositionSubFrameRectangles, PositionPointCache);

@@ -7,15 +7,15 @@ using LFSRecord2.Model;
 
 namespace LFSRecord2.View.ThreeD
 {
-    public class Null3DObject : DependencyObject, INotifyPropertyChanged
+    public class Layer3DObject : DependencyObject, INotifyPropertyChanged
     {
 
-        public ModelVisual3D NullModelView { get; set; }
+        public ModelVisual3D LayerModelView { get; set; }
         public CompLayerBase Layer { get; set; }
 
-        private GeometryModel3D NullModelGeometry;
+        private GeometryModel3D LayerModelGeometry;
 
-        public static readonly DependencyProperty DoneUpdatingCurrentValuesProperty = DependencyProperty.Register("DoneUpdatingCurrentValues", typeof(bool), typeof(Null3DObject),new FrameworkPropertyMetadata(OnDoneUpdatingCurrentValuesChanged));
+        public static readonly DependencyProperty DoneUpdatingCurrentValuesProperty = DependencyProperty.Register("DoneUpdatingCurrentValues", typeof(bool), typeof(Layer3DObject),new FrameworkPropertyMetadata(OnDoneUpdatingCurrentValuesChanged));
         public bool DoneUpdatingCurrentValues
         {
             get { return (bool)GetValue(DoneUpdatingCurrentValuesProperty); }
@@ -24,11 +24,7 @@ namespace LFSRecord2.View.ThreeD
 
         private static void OnDoneUpdatingCurrentValuesChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            Null3DObject obj = (Null3DObject)d;
-            if (obj.Layer.LayerType == CompLayerTypes.Null)
-            {
-                obj.ApplyTransform();
-            }
+            ((Layer3DObject)d).ApplyLayerTransform();
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -43,13 +39,10 @@ namespace LFSRecord2.View.ThreeD
             }
         }
 
-        public Null3DObject(CompLayerBase layer)
+        public Layer3DObject(CompLayerBase layer)
         {
-            NullModelView = new ModelVisual3D();
+            LayerModelView = new ModelVisual3D();
             Layer = layer;
-            Binding binding = new Binding("DoneUpdatingCurrentValues");
-            binding.Source = Layer;
-            BindingOperations.SetBinding(this, DoneUpdatingCurrentValuesProperty, binding);
 
             MeshGeometry3D geometry = new MeshGeometry3D();
             Point3D p0 = new Point3D();
@@ -75,9 +68,14 @@ namespace LFSRecord2.View.ThreeD
             MaterialGroup mat = new MaterialGroup();
             mat.Children.Add(new DiffuseMaterial(Brushes.Black));
             mat.Children.Add(new EmissiveMaterial(Brushes.Red));
-            NullModelGeometry = new GeometryModel3D(geometry,mat);
-            NullModelGeometry.BackMaterial = mat;
-            NullModelView.Content = NullModelGeometry;
+            LayerModelGeometry = new GeometryModel3D(geometry,mat);
+            LayerModelGeometry.BackMaterial = mat;
+            LayerModelView.Content = LayerModelGeometry;
+
+            Binding binding = new Binding("DoneUpdatingCurrentValues");
+            binding.Source = Layer;
+            BindingOperations.SetBinding(this, DoneUpdatingCurrentValuesProperty, binding);
+            ApplyLayerTransform();
         }
         private static Vector3D CalculateNormal(Point3D p0, Point3D p1, Point3D p2)
         {
@@ -85,6 +83,19 @@ namespace LFSRecord2.View.ThreeD
             Vector3D v1 = new Vector3D(p2.X - p1.X, p2.Y - p1.Y, p2.Z - p1.Z);
 
             return Vector3D.CrossProduct(v0, v1);
+        }
+
+        // Apply the layer's current values to the object (only Null and Replay Data layers are shown in 3D).
+        public void ApplyLayerTransform()
+        {
+            if (Layer.LayerType == CompLayerTypes.Null)
+            {
+                ApplyTransform();
+            }
+            else if (Layer.LayerType == CompLayerTypes.ReplayData)
+            {
+                ApplyReplayDataTransform();
+            }
         }
 
         // Apply current transform values to null object.
@@ -100,7 +111,19 @@ namespace LFSRecord2.View.ThreeD
             t3DGroup.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(2, 0, 0), ((CompLayerPropertyDouble)layer.Properties[4]).CurrentValue), nullPOI.X, nullPOI.Y, nullPOI.Z));
             t3DGroup.Children.Add(new TranslateTransform3D(((CompLayerPropertyPoint3D)layer.Properties[1]).CurrentXValue - nullPOI.X, -((CompLayerPropertyPoint3D)layer.Properties[1]).CurrentYValue - nullPOI.Y, ((CompLayerPropertyPoint3D)layer.Properties[1]).CurrentZValue - nullPOI.Z));
             
-            NullModelGeometry.Transform = t3DGroup;
+            LayerModelGeometry.Transform = t3DGroup;
+        }
+
+        // Apply the replay data car's position and heading at the current frame to the object.
+        public void ApplyReplayDataTransform()
+        {
+            Point3D position = (Point3D)Layer.Properties[(int)CompLayerReplayData.PropertyTypes.Position].GetValueAtFrame(LfsRecordController.FrameIndex);
+            double heading = (double)Layer.Properties[(int)CompLayerReplayData.PropertyTypes.Heading].GetValueAtFrame(LfsRecordController.FrameIndex);
+            Transform3DGroup t3DGroup = new Transform3DGroup();
+            t3DGroup.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 0, 2), -heading)));
+            t3DGroup.Children.Add(new TranslateTransform3D(position.X, -position.Y, position.Z));
+
+            LayerModelGeometry.Transform = t3DGroup;
         }
     }
 }
