@@ -23,6 +23,9 @@ namespace LFSRecord2.View
 		private void UserControl_Loaded(object sender, RoutedEventArgs e) {
 			// Setup global context menu for this control
 			setupContextMenu();
+
+			// List the project's media
+			MediaItemsControl.ItemsSource = LfsRecordController.project.MediaObjects;
 		}
 
 		private void MediaGrid_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) {

@@ -287,7 +287,7 @@ namespace LFSRecord2.Model
 
 						if (ar.PlaybackPtr < 0)
 						{
-							iterator = (Int32)-(ar.PlaybackPtr / ar.AudioStream.Format.nBlockAlign);
+							iterator = -(Int32)(ar.PlaybackPtr / ar.AudioStream.Format.nBlockAlign);
 							ar.AudioStream.Position = 0;
 							ar.PlaybackPtr = 0;
 						}
@@ -416,7 +416,7 @@ namespace LFSRecord2.Model
 			// Check whether the audio file is cached in the media bin yet
 			Int32 existingFileIndex = LfsRecordController.project.HasMediaFile(audioFilePath);
 
-			if (LfsRecordController.project.MediaObjects[existingFileIndex].MediaType == MediaTypes.Audio)
+			if (existingFileIndex > -1 && LfsRecordController.project.MediaObjects[existingFileIndex].MediaType == MediaTypes.Audio)
 			{
 				MediaAudio ma = (MediaAudio)LfsRecordController.project.MediaObjects[existingFileIndex];
 
@@ -511,7 +511,7 @@ namespace LFSRecord2.Model
 			// Check whether the audio file is already in the media bin
 			Int32 mediaFileIndex = LfsRecordController.project.HasMediaFile(RegionData.MediaFilePath);
 
-			if (LfsRecordController.project.MediaObjects[mediaFileIndex].MediaType == MediaTypes.Audio)
+			if (mediaFileIndex > -1 && LfsRecordController.project.MediaObjects[mediaFileIndex].MediaType == MediaTypes.Audio)
 			{
 				AudioRegion ar = this.AddRegion(mediaFileIndex, (MediaAudio)LfsRecordController.project.MediaObjects[mediaFileIndex], RegionData.TimeOffset);
 				ar.UniqueID = RegionData.UniqueID;

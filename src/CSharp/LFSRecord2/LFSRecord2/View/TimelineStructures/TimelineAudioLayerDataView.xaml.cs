@@ -109,7 +109,7 @@ namespace LFSRecord2.View.TimelineStructures
                         layer.IsSelected = true;
 
                         // Add record userAction for undo / redo
-                        LfsRecordController.RecordUserAction( new UserActions.UserActionAddAudioRegion() { LayerIndex = layer.LayerIndex, RegionData = audioRegion.DataStructure() } );
+                        LfsRecordController.RecordUserAction( new Model.UserActions.UserActionAddAudioRegion() { LayerIndex = layer.LayerIndex, RegionData = audioRegion.DataStructure() } );
 
                         //Create undo level
                         LfsRecordController.CreateUndoLevel();
@@ -134,7 +134,9 @@ namespace LFSRecord2.View.TimelineStructures
             if ( split_string.Length != 2 || split_string[ 0 ] != "MediaAudio" )
                 return false;
 
-            return true;
+            // Only audio that is in the media bin and loaded can be placed
+            int mediaIndex = LfsRecordController.project.HasMediaFile( split_string[ 1 ] );
+            return mediaIndex > -1 && LfsRecordController.project.MediaObjects[ mediaIndex ].FileStatus == MediaFileStatus.Loaded;
         }
 
         private void Grid_MouseLeftButtonDown( object sender, MouseButtonEventArgs e )
