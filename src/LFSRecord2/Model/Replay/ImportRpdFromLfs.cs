@@ -93,7 +93,7 @@ namespace LFSRecord2.Model.Replay
     {
       for (int i = 0; i < RInfo.Count; i++)
       {
-        if (RInfo[i].ReplayType != ReplayTypes.None && (i > _currentRInfoIndex))
+        if (RInfo[i].ReplayType != ReplayTypes.NoReplay && (i > _currentRInfoIndex))
         {
           return i;
         }
@@ -129,9 +129,10 @@ namespace LFSRecord2.Model.Replay
         case ReplayError.RIP_USER:
           if (_currentAction != CurrentActions.CheckingReplay)
           {
+            //report first: Cancel() disposes and clears the event handlers
+            OnReplayRecordingError(new ReplayRecordingErrorEventArgs(rip.Error, "Replay error"));
             //cancel replay recording
             Cancel();
-            OnReplayRecordingError(new ReplayRecordingErrorEventArgs(rip.Error, "Replay error"));
           }
           break;
         default:
@@ -219,7 +220,7 @@ namespace LFSRecord2.Model.Replay
         return;
       }
 
-      if (RInfo[replayIndex].ReplayType == ReplayTypes.None)
+      if (RInfo[replayIndex].ReplayType == ReplayTypes.NoReplay)
       {
         OnReplayRecordingError(new ReplayRecordingErrorEventArgs(ReplayError.RIP_NULL_RNAME, "Given replay name does not end in .spr or .mpr"));
         return;
@@ -331,7 +332,7 @@ namespace LFSRecord2.Model.Replay
             }
 
             //Deal with SPR
-            if ((ccinfo.Info & CarInfo.CCI_LAST) > 0)
+            if ((ccinfo.Info & CompCarFlags.CCI_LAST) > 0)
             {
               bStepRecordTime = true;
             }

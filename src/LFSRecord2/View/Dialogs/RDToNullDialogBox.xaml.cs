@@ -16,9 +16,9 @@ namespace LFSRecord2.View.Dialogs
 
 		private void OKButton_Click(object sender, RoutedEventArgs e)
 		{		
-			double temp = 0;
+			int temp = 0;
 			
-			if (!Double.TryParse(this.FrameThinningValue.Text, out temp))
+			if (!Int32.TryParse(this.FrameThinningValue.Text, out temp) || temp < 0)
 			{
 				Keyboard.Focus(this.FrameThinningValue);
 			}

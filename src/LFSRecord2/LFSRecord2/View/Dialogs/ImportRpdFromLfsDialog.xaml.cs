@@ -51,9 +51,15 @@ namespace LFSRecord2.View.Dialogs
 
         void importRpd_ReplayRecordingError(object sender, ReplayRecordingErrorEventArgs e)
         {
-            CurrentPage = SetupPages.RecordingError;
-            CurrentError = e;
-            DrawPage();
+            // may be raised from the InSim thread
+            Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(
+                        delegate
+                        {
+                            CurrentPage = SetupPages.RecordingError;
+                            CurrentError = e;
+                            DrawPage();
+                        }
+                    ));
         }
 
         void importRpd_ReplayCheckCompleted(object sender, ReplayCheckCompletedEventArgs e)
@@ -247,12 +253,17 @@ namespace LFSRecord2.View.Dialogs
 
 
             Grid startTimeGrid = new Grid();
-            startTimeGrid.Height = 20;
+            startTimeGrid.Height = 40;
             _recordingTimesPanel.Children.Add(startTimeGrid);
             TextBlock label = new TextBlock();
             label.Text = "Recording start time :";            
             label.Margin = new Thickness(10, 3, 0, 0);
             startTimeGrid.Children.Add(label);
+
+            // both time fields in one StackPanel: DoubleValueEditControl tabs between its StackPanel siblings
+            StackPanel timesPanel = new StackPanel();
+            timesPanel.Orientation = Orientation.Vertical;
+            startTimeGrid.Children.Add(timesPanel);
 
             DoubleValueEditControl rstime = new DoubleValueEditControl();
             rstime.DisplayType = ValueEditControlDisplayTypes.Timestamp;
@@ -265,15 +276,12 @@ namespace LFSRecord2.View.Dialogs
             rstime.SetBinding(DoubleValueEditControl.ValueProperty, rstimeBinding);
             rstime.Margin = new Thickness(130, 3, 0, 0);
             rstime.writeLabelValue();
-            startTimeGrid.Children.Add(rstime);
+            timesPanel.Children.Add(rstime);
 
-            Grid endTimeGrid = new Grid();
-            endTimeGrid.Height = 20;
-            _recordingTimesPanel.Children.Add(endTimeGrid);
             label = new TextBlock();
             label.Text = "Recording end time :";
-            label.Margin = new Thickness(10, 1, 0, 0);
-            endTimeGrid.Children.Add(label);
+            label.Margin = new Thickness(10, 21, 0, 0);
+            startTimeGrid.Children.Add(label);
             
             rstime = new DoubleValueEditControl();
             rstime.DisplayType = ValueEditControlDisplayTypes.Timestamp;
@@ -286,7 +294,7 @@ namespace LFSRecord2.View.Dialogs
             rstime.SetBinding(DoubleValueEditControl.ValueProperty, rstimeBinding);
             rstime.Margin = new Thickness(130, 0, 0, 0);
             rstime.writeLabelValue();
-            endTimeGrid.Children.Add(rstime);
+            timesPanel.Children.Add(rstime);
             
             
             Grid selectionGrid = new Grid();

@@ -94,7 +94,7 @@ namespace LFSRecord2.Model.Replay
 
         public ReplayPlayerData GetPlayerByIndex( int playerIndex )
         {
-            if ( playerIndex < Players.Count )
+            if ( playerIndex >= 0 && playerIndex < Players.Count )
                 return Players[ playerIndex ];
 
             return null;
@@ -153,7 +153,7 @@ namespace LFSRecord2.Model.Replay
         /// <param name="filePath">Path to save the data</param>
         public void Save( string filePath )
         {
-            using( System.IO.FileStream fs = System.IO.File.OpenWrite( filePath ) )
+            using( System.IO.FileStream fs = System.IO.File.Create( filePath ) )
             {
                 using ( System.IO.BinaryWriter bfs = new System.IO.BinaryWriter( fs, Encoding.ASCII ) )
                 {
