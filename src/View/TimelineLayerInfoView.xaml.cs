@@ -219,7 +219,7 @@ namespace LFSRecord2.View
 
         private bool IsActiveCamera_ClickedCommandCanExecute()
         {
-            if (DataContext == null)
+            if (!(DataContext is CompLayerBase))
                 return false;
 
             var layer = (CompLayerBase)DataContext;
@@ -251,16 +251,36 @@ namespace LFSRecord2.View
 
         private void DeleteLayer_ClickedCommandExecute()
         {
-            int layerIndex = ((CompLayerBase)DataContext).LayerIndex;
-
-            LfsRecordController.RecordUserAction(new UserActionDeleteLayer
-            {
-                LayerIndex = layerIndex,
-                Layer = LfsRecordController.project.Layers[layerIndex].DataStructure()
-            });
+            RecordDeleteLayer((CompLayerBase)DataContext);
 
             LfsRecordController.project.DeleteLayer((CompLayerBase)DataContext);
             LfsRecordController.CreateUndoLevel();
+        }
+
+        /// <summary>
+        /// Records the deletion of a layer, and before it the parents and bindings that project.DeleteLayer takes
+        /// from the other layers, so that undo gives them back
+        /// </summary>
+        private static void RecordDeleteLayer(CompLayerBase layer)
+        {
+            foreach (CompLayerBase l in LfsRecordController.project.Layers)
+            {
+                if (l.ParentLayer == layer)
+                    LfsRecordController.RecordUserAction(new UserActionLayerParentChanged { LayerIndex = l.LayerIndex, OldParentLayerIndex = layer.LayerIndex, NewParentLayerIndex = -1 });
+
+                foreach (CompLayerPropertyBase prop in l.Properties)
+                {
+                    if (l != layer && prop.BoundProperty != null && prop.BoundProperty.ParentLayer == layer)
+                        LfsRecordController.RecordUserAction(new UserActionPropertyBindingChanged { LayerIndex = l.LayerIndex, PropertyIndex = prop.PropertyIndex,
+                            oldBinding = prop.BindingPropertyIndex, newBinding = new LayerPropIndex { LayerIndex = -1, PropertyIndex = -1 } });
+                }
+            }
+
+            LfsRecordController.RecordUserAction(new UserActionDeleteLayer
+            {
+                LayerIndex = layer.LayerIndex,
+                Layer = layer.DataStructure()
+            });
         }
 
         #endregion
@@ -481,11 +501,7 @@ namespace LFSRecord2.View
                 // Delete the Replay Data layer anyway if the user wanted
                 if ((result == true) && (dataTemplate.CloseRDLayer == true))
                 {
-                    LfsRecordController.RecordUserAction(new UserActionDeleteLayer
-                    {
-                        LayerIndex = layerReplayData.LayerIndex,
-                        Layer = layerReplayData.DataStructure()
-                    });
+                    RecordDeleteLayer(layerReplayData);
 
                     LfsRecordController.project.DeleteLayer(layerReplayData);
                 }

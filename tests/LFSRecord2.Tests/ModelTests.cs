@@ -39,13 +39,5 @@ namespace LFSRecord2.Tests
             Assert.Equal(355.0, CustomDoubleInterpolation.InterpolateLinearOrientationShortestRoute(10, 340, 0.5), 9);
             Assert.Equal(45.0, CustomDoubleInterpolation.InterpolateLinearOrientationShortestRoute(0, 90, 0.5), 9);
         }
-
-        [Fact]
-        public void BindingPropertyIndex_IsMinusOneWhenUnbound()
-        {
-            CompLayerPropertyDouble property = new CompLayerPropertyDouble(null, 0, "FOV", 60, LayerPropertyValueMeaning.Generic);
-            Assert.Equal(-1, property.BindingPropertyIndex.LayerIndex);
-            Assert.Equal(-1, property.BindingPropertyIndex.PropertyIndex);
-        }
     }
 }

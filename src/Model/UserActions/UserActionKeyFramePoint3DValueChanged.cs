@@ -29,6 +29,7 @@ namespace LFSRecord2.Model.UserActions
                 }
                 CustomPoint3DKeyFrame currKeyframe = (CustomPoint3DKeyFrame)LfsRecordController.project.Layers[LayerIndex].Properties[PropertyIndex].KeyFrames[KeyFrameIndex];
                 currKeyframe.Value = Point3D.Subtract(currKeyframe.Value, ValueOffset);
+                currKeyframe.OnPropertyChanged("ReCacheDummyWithAutoBezierCore");
             }
             LfsRecordController.project.Layers[LayerIndex].UpdatedCurrentValues = CompLayerPropertyUpdateTypes.Position;
         }
@@ -48,6 +49,7 @@ namespace LFSRecord2.Model.UserActions
                 }
                 CustomPoint3DKeyFrame currKeyframe = (CustomPoint3DKeyFrame)LfsRecordController.project.Layers[LayerIndex].Properties[PropertyIndex].KeyFrames[KeyFrameIndex];
                 currKeyframe.Value = Point3D.Add(currKeyframe.Value, ValueOffset);
+                currKeyframe.OnPropertyChanged("ReCacheDummyWithAutoBezierCore");
             }
             LfsRecordController.project.Layers[LayerIndex].UpdatedCurrentValues = CompLayerPropertyUpdateTypes.Position;
         }

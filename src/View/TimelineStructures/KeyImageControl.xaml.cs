@@ -128,7 +128,7 @@ namespace LFSRecord2.View.TimelineStructures
                 item.Header = "Edit Value";
                 item.Click += new RoutedEventHandler(EditValueClicked);
 
-                if (keyFrame.KeyFrameType == CustomKeyFrameTypes.String)
+                if (keyFrame.KeyFrameType == CustomKeyFrameTypes.String || keyFrame.KeyFrameType == CustomKeyFrameTypes.RDIdent)
                 {
                     item.IsEnabled = false;
                 }
@@ -398,7 +398,7 @@ namespace LFSRecord2.View.TimelineStructures
         }
         private bool KeyFrameProperty_ClickedCommandCanExecute(object param)
         {
-            if (param == null)
+            if (param == null || !(DataContext is CustomKeyFrame))
             {
                 return true;
             }

@@ -60,7 +60,16 @@ namespace LFSRecord2.View.TimelineStructures
 
             this.SetBinding(HasParentLayerProperty, hasParentLayerBinding);
 
+            // HasParentLayer stays true when the parent changes to another layer (undo / redo)
+            ((CompLayerBase)this.DataContext).PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(Layer_PropertyChanged);
+
             this.WriteLabel();
+        }
+
+        private void Layer_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == "ParentLayer")
+                this.WriteLabel();
         }
 
         private void Grid_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
@@ -108,8 +117,11 @@ namespace LFSRecord2.View.TimelineStructures
                 mi.Header = LayersInfo[i].LayerName;
 
                 // do not allow the current layer to become a parent, or any layer
-                // with the current layer as parent
-                if (i == cb.LayerIndex || LayersInfo[i].ParentIndex == cb.LayerIndex)
+                // with the current layer as parent (or further up its parents)
+                CompLayerBase upLayer = LfsRecordController.project.Layers[i];
+                while (upLayer != null && upLayer != cb)
+                    upLayer = upLayer.ParentLayer;
+                if (upLayer == cb)
                     mi.IsEnabled = false;
 
                 mi.Command = this.ValueBinding_ClickedCommand;
@@ -200,9 +212,9 @@ namespace LFSRecord2.View.TimelineStructures
 
         private bool ValueBinding_ClickedCommandCanExecute(object param)
         {
-            CompLayerBase cb = (CompLayerBase)this.DataContext;
+            CompLayerBase cb = this.DataContext as CompLayerBase;
 
-            if (param == null && cb.HasParentLayer == false)
+            if (cb == null || (param == null && cb.HasParentLayer == false))
                 return false;
 
             return true;

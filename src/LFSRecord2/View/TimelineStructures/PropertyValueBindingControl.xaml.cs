@@ -66,7 +66,10 @@ namespace LFSRecord2.View.TimelineStructures {
                 for (int j = 0; j < LayersInfo[i].NumProperties; j++) {
                     LayerToolStripMenu = new MenuItem();
                     LayerToolStripMenu.Header = LayersInfo[i].Properties[j].PropertyName;
-                    if (i == LayerProp.ParentLayer.LayerIndex && j == LayerProp.PropertyIndex || LayersInfo[i].Properties[j].PropertyType != LayerProp.PropertyValueType) {
+                    // not the property itself, nor one whose binding leads back to it (the values would go round forever)
+                    CompLayerPropertyBase BoundProp = LfsRecordController.project.Layers[i].Properties[j];
+                    while (BoundProp != null && BoundProp != LayerProp) BoundProp = BoundProp.BoundProperty;
+                    if (BoundProp == LayerProp || LayersInfo[i].Properties[j].PropertyType != LayerProp.PropertyValueType) {
                         LayerToolStripMenu.IsEnabled = false;
                     }
                     else {
@@ -144,8 +147,8 @@ namespace LFSRecord2.View.TimelineStructures {
         }
 
         private bool ValueBinding_ClickedCommandCanExecute(object param) {
-            CompLayerPropertyBase LayerProp = (CompLayerPropertyBase)this.DataContext;
-            return param != null || LayerProp.HasBoundProperty;
+            CompLayerPropertyBase LayerProp = this.DataContext as CompLayerPropertyBase;
+            return LayerProp != null && (param != null || LayerProp.HasBoundProperty);
         }
 
         public System.Windows.Input.ICommand IgnoreParenting_ClickedCommand {
