@@ -165,7 +165,7 @@ namespace LFSRecord2
             project.Move3DAxesInvert = settings.Move3DAxesInvert;
             if (settings.AudioOutputDevice != mixer.CurrentWaveOutDevice || settings.SampleRate != mixer.SampleRate)
             {
-                LfsRecordController.StopPlayback();
+                if (LfsRecordController.PlaybackState != PlaybackStates.Stopped) LfsRecordController.StopPlayback();
                 mixer.ResetIO(settings.AudioOutputDevice, mixer.NumChannels, mixer.WordLength, settings.SampleRate);
             }
             project.Edited = true;

@@ -487,8 +487,6 @@ namespace LFSRecord2.Model
 
             SetThreadPriority(true);
 
-            TimelineIndex = FrameIndex * _frameTime;
-
             if (project.HasReplay() && insim != null && insim.IsConnected)
             {
                 PlaybackState = PlaybackStates.PlayingReplay;
@@ -499,6 +497,7 @@ namespace LFSRecord2.Model
             {
                 PlaybackState = PlaybackStates.Playing;
                 SetTimerInterval();
+                TimelineIndex = FrameIndex * _frameTime;
                 PlaybackTimer.Start();
                 PlaybackStopWatch.Reset();
                 PlaybackStopWatch.Start();
@@ -519,6 +518,7 @@ namespace LFSRecord2.Model
 
         private static void SetReplay(String replayName, bool paused, TimeSpan cTime)
         {
+            if (insim == null || !insim.IsConnected) return;
             string ext = replayName.Substring(replayName.Length - 3).ToLowerInvariant();
             replayName = replayName.Substring(0, replayName.Length - 4);
             IS_RIP packet = new IS_RIP() { ReqI = 1, MPR = (ext == "mpr") ? ReplayMode.Mpr : ReplayMode.Spr, Paused = paused, CTime = cTime, RName = replayName };

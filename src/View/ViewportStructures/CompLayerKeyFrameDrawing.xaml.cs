@@ -405,7 +405,7 @@ namespace LFSRecord2.View.ViewportStructures
 			moveVec = matrix.Transform(moveVec);
 
 			_objectHasMoved = true;
-			_objectMoveVec += moveVec;
+			_objectMoveVec += moveVec / Scale;
 
 			// Scale mouse coord differences and not matrix cause scaling vectors causes weird changes.
 			LfsRecordController.project.TranslateSelectedKeyFrames(moveVec.X / Scale, moveVec.Y / Scale, moveVec.Z / Scale);
@@ -846,7 +846,7 @@ namespace LFSRecord2.View.ViewportStructures
 		/// <returns>True if yes.</returns>
 		private bool KeyFrameProperty_ClickedCommandCanExecute(object param)
 		{
-			if (param == null)
+			if (param == null || !(DataContext is CustomKeyFrame))
 				return true;
 
 			var thisKey = (CustomKeyFrame)DataContext;

@@ -502,7 +502,7 @@ namespace LFSRecord2.View.ViewportStructures
             matrix.Invert();
             diff = matrix.Transform(diff);
 
-            _objectMoveVec += diff;
+            _objectMoveVec += diff / Scale;
 
             if(!_hasUnderlyingKeyFrame && _propDrag.IsAnimated)
             {
@@ -532,7 +532,7 @@ namespace LFSRecord2.View.ViewportStructures
                         {
                             LfsRecordController.RecordUserAction(new LFSRecord2.Model.UserActions.UserActionAddKeyframe() { LayerIndex = newKey.ParentLayer.LayerIndex, PropertyIndex = newKey.ParentProperty.PropertyIndex, KeyFrame = newKey.DataStructure() }, true);
                             newKey.Value = new Point3D(newKey.Value.X - diff.X / Scale, newKey.Value.Y - diff.Y / Scale, newKey.Value.Z - diff.Z / Scale);
-                            _poiSecondaryMoveVec += diff;
+                            _poiSecondaryMoveVec += diff / Scale;
                             _poiSecondaryMoved = true;
                         }
                     }
@@ -544,7 +544,7 @@ namespace LFSRecord2.View.ViewportStructures
                             poiProp.CurrentYValue -= diff.Y / Scale;
                             poiProp.CurrentZValue -= diff.Z / Scale;
                             poiProp.OnCurrentValueChange();
-                            _poiSecondaryMoveVec += diff;
+                            _poiSecondaryMoveVec += diff / Scale;
                             _poiSecondaryMoved = true;
                         }
                     }

@@ -394,7 +394,7 @@ namespace LFSRecord2.View.ViewportStructures
 			m.OffsetZ = 0;
 			m.Invert();
 			diff_v = m.Transform(diff_v);
-			_objectMoveVec += diff_v;
+			_objectMoveVec += diff_v / Scale;
 			
 			var PositionProperty = (CompLayerPropertyPoint3D)null_layer.Properties[PositionPropertyIndex];
 			if (_hasUnderlyingKeyFrame == false && PositionProperty.IsAnimated == true)

@@ -421,7 +421,7 @@ namespace LFSRecord2.View.ViewportStructures
             transformMatrix.Invert();
             deltaVec = transformMatrix.Transform(deltaVec);
 
-            _objectMoveVec += deltaVec;
+            _objectMoveVec += deltaVec / Scale;
 
             if (_hasUnderlyingKeyFrame == false && _propDrag.IsAnimated)
             {
