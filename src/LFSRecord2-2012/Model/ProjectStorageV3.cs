@@ -169,7 +169,7 @@ namespace LFSRecord2.Model.ProjectStorage
             // write header
             bfs.Write(FileHelper.StringToByteArray("LFSRecord\0"));
             bfs.Write((System.UInt16)3);
-            bfs.Write(FileHelper.StringToByteArray(project.ProjectName.PadRight(22, '\0')));       // projectname
+            bfs.Write(FileHelper.StringToByteArray(project.ProjectName.PadRight(22, '\0').Substring(0, 22)));       // projectname
             bfs.Write((int)0);      // reserved
             bfs.Write((int)0);      // reserved
             bfs.Write((byte)0);     // reserved

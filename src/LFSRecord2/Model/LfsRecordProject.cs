@@ -1043,7 +1043,7 @@ namespace LFSRecord2.Model
 
         /// <summary>
         /// Bakes a replay data layer into a new Null layer: a Position key (and a Z rotation key from the heading)
-        /// every frameThinning frames over the project length. Records the new layer and its key frames as user actions.
+        /// every frameThinning + 1 frames (0: every frame) over the project length. Records the new layer and its key frames as user actions.
         /// </summary>
         /// <returns>false if the layer has no loaded replay data</returns>
         public bool CreateNullFromReplayData(CompLayerReplayData layer, int frameThinning)
@@ -1052,9 +1052,9 @@ namespace LFSRecord2.Model
             {
                 return false;
             }
-            if (frameThinning < 1)
+            if (frameThinning < 0)
             {
-                frameThinning = 1;
+                frameThinning = 0;
             }
 
             string name = layer.LayerName.Length > 18 ? layer.LayerName.Substring(0, 18) : layer.LayerName;
@@ -1073,7 +1073,7 @@ namespace LFSRecord2.Model
 
             int lastFrame = (int)(ProjectLength * FPS);
             double prevHeading = 0;
-            for (int frame = 0; frame <= lastFrame; frame += frameThinning)
+            for (int frame = 0; frame <= lastFrame; frame += frameThinning + 1)
             {
                 position.AddKeyFrame(new CustomPoint3DKeyFrame(frame, (Point3D)rdPosition.GetValueAtFrame(frame)), true);
 

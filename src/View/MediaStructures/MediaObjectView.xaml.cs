@@ -330,8 +330,8 @@ namespace LFSRecord2.View.MediaStructures {
 				Mouse.OverrideCursor = Cursors.Wait;
 				String oldName = mediaBase.FilePath;
 				mediaBase.FilePath = ofd.FileName;
-				mediaBase.ReloadFile();
 				LfsRecordController.project.RenameMedia(oldName, mediaBase.FilePath);
+				LfsRecordController.project.ReloadMediaObject(mediaBase);
 				LfsRecordController.project.Edited = true;
 				Mouse.OverrideCursor = null;
 				LfsRecordController.project.Edited = true;

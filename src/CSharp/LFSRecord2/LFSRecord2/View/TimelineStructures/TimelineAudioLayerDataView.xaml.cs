@@ -227,7 +227,7 @@ namespace LFSRecord2.View.TimelineStructures
             System.Windows.Point currentPoint = e.GetPosition( RegionCanvas );
             System.Windows.Point offset = new System.Windows.Point( currentPoint.X - _startPoint.X, currentPoint.Y - _startPoint.Y );
 
-            double newMargin = offset.X;
+            double newMargin = (int)offset.X;
 
             if ( newMargin == 0 )
                 return;
@@ -258,7 +258,7 @@ namespace LFSRecord2.View.TimelineStructures
             // Update property dataview controls
             ServicesFactory.EventService.GetEvent< CompLayerPropertyChangedEvent >().Publish( new CompLayerPropertyChangedEventArgs() { Sender = this, PropertyType = "FrameNum", UpdateCurrentValues = true } );
 
-            _startPoint = currentPoint;
+            _startPoint.X += newMargin;
         }
     }
 }
