@@ -61,7 +61,7 @@ namespace LFSRecord2.Model
       Wind = sta.Wind;
 
       //broadcast that this track has been changed
-      string trackName = (Track != null && Track.Length > 1) ? LfsHelper.ShortToLongTrack(Track) : "";
+      string trackName = LfsHelper.ShortToLongTrack(Track);
       if (trackName.Length > 0)
       {
         if (bChangedTrack)
