@@ -1,3 +1,4 @@
+using System.Linq;
 using LFSRecord2.Model.Undo;
 
 namespace LFSRecord2.Model.UserActions
@@ -11,7 +12,7 @@ namespace LFSRecord2.Model.UserActions
         public int PropertyIndex { get; set; }
 
         /// <summary>
-        /// The added key frame as it was when added
+        /// The added key frame as it was when added, and as it was when last undone
         /// </summary>
         public KeyFrameDataBase KeyFrame { get; set; }
 
@@ -22,6 +23,12 @@ namespace LFSRecord2.Model.UserActions
 
         public override void DoUndo()
         {
+            // the later actions of its undo level are undone first: keep the key as it is now, so that redo brings it back the same
+            CustomKeyFrame kf = LfsRecordController.project.Layers[LayerIndex].Properties[PropertyIndex].KeyFrames.FirstOrDefault(k => k.UniqueID == KeyFrame.UniqueID);
+            if (kf != null)
+            {
+                KeyFrame = kf.DataStructure();
+            }
             LfsRecordController.project.DeleteKeyFrame(LayerIndex, PropertyIndex, KeyFrame.UniqueID);
         }
 
