@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 
 namespace LFSRecord2.View.Dialogs
@@ -42,6 +43,7 @@ namespace LFSRecord2.View.Dialogs
 				return;
 			}
 
+			doubleValue.GetBindingExpression(TextBox.TextProperty).UpdateSource();
 			DialogResult = true;
 		}
 	}
