@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Text;
 using LFSRecord2.Misc;
+using LFSRecord2.Model;
+using LFSRecord2.Model.Media;
 using LFSRecord2.Model.Sound;
 using Xunit;
 
@@ -82,8 +84,8 @@ namespace LFSRecord2.Tests
             }
         }
 
-        [Fact]
-        public void Aiff_SamplesAreBigEndianAndByteBufferTurnsThem()
+        // FORM/AIFF, 22050 Hz mono of the given bits, the sample data as given
+        static byte[] Aiff(byte bits, byte[] samples)
         {
             MemoryStream ms = new MemoryStream();
             BinaryWriter w = new BinaryWriter(ms);
@@ -93,17 +95,23 @@ namespace LFSRecord2.Tests
             w.Write(Encoding.ASCII.GetBytes("COMM"));
             w.Write(new byte[] { 0, 0, 0, 18 });
             w.Write(new byte[] { 0, 1 });               // 1 channel
-            w.Write(new byte[] { 0, 0, 0, 2 });         // 2 sample frames
-            w.Write(new byte[] { 0, 16 });              // 16 bits
+            w.Write(new byte[] { 0, 0, 0, 2 });         // sample frames (not read)
+            w.Write(new byte[] { 0, bits });
             w.Write(new byte[] { 0x40, 0x0D });         // 22050 as 80 bit extended: exponent 16383 + 14,
             byte[] mantissa = BitConverter.GetBytes(22050UL << 49);
             Array.Reverse(mantissa);
             w.Write(mantissa);                          // mantissa 22050 / 2^14 with the leading 1 at bit 63
             w.Write(Encoding.ASCII.GetBytes("SSND"));
-            w.Write(new byte[] { 0, 0, 0, 12 });
+            w.Write(new byte[] { 0, 0, 0, (byte)(8 + samples.Length) });
             w.Write(new byte[8]);                       // offset 0, block size 0
-            w.Write(new byte[] { 0x12, 0x34, 0xFF, 0xFE });
-            File.WriteAllBytes(_path, ms.ToArray());
+            w.Write(samples);
+            return ms.ToArray();
+        }
+
+        [Fact]
+        public void Aiff_SamplesAreBigEndianAndByteBufferTurnsThem()
+        {
+            File.WriteAllBytes(_path, Aiff(16, new byte[] { 0x12, 0x34, 0xFF, 0xFE }));
 
             using (WaveStream ws = new WaveStream(_path))
             {
@@ -119,6 +127,27 @@ namespace LFSRecord2.Tests
                 Assert.Equal(0x1234, BitConverter.ToInt16(word, 0));
                 audio.ReadBytes(word, 0, 2);
                 Assert.Equal(-2, BitConverter.ToInt16(word, 0));
+            }
+        }
+
+        [Fact]
+        public void AudioLayer_Mixes8BitAiffAsSigned()
+        {
+            File.WriteAllBytes(_path, Aiff(8, new byte[] { 0, 127, 0x80, 64, 0xC0, 0 }));
+
+            using (WaveStream ws = new WaveStream(_path))
+            {
+                AudioLayer layer = new AudioLayer(0, "Audio", new object());
+                AudioRegion ar = new AudioRegion(layer, 0, new MediaAudioIdent { AudioFilePath = _path, MediaIndex = -1 }, ws);
+                layer.AddRegion(ar);
+                float[] expected = { 0, 127 / 128f, -1, 0.5f, -0.5f, 0 };
+
+                // mono output, then stereo output (the mono region on both channels)
+                Assert.Equal(expected, layer.ReadAudio(new WaveFormatEx(22050, 16, 1), 6, 6)[0]);
+                ar.PlaybackPtr = 0;
+                float[][] stereo = layer.ReadAudio(new WaveFormatEx(22050, 16, 2), 6, 6);
+                Assert.Equal(expected, stereo[0]);
+                Assert.Equal(expected, stereo[1]);
             }
         }
 
