@@ -86,6 +86,54 @@ namespace LFSRecord2.Tests
         }
 
         [Fact]
+        public void Save_CutsALongReplayNameTo64Characters()
+        {
+            string name = new string('r', 70) + ".mpr";
+            new ReplayData(name).Save(_path);
+
+            Assert.Equal(100, new FileInfo(_path).Length);
+            ReplayData loaded = new ReplayData();
+            loaded.Load(_path);
+            Assert.Equal(name.Substring(0, 64), loaded.ReplayName);
+        }
+
+        /// <summary>
+        /// A file with one player whose one node is of another packet type than MCI (time and type only)
+        /// </summary>
+        private void WriteFileWithNodeOfType(uint packetType)
+        {
+            ReplayData data = new ReplayData("race.spr");
+            data.Players.Add(new ReplayPlayerData(1, "One"));
+            data.Save(_path);
+            using (BinaryWriter writer = new BinaryWriter(File.OpenWrite(_path)))
+            {
+                writer.Seek(-4, SeekOrigin.End);
+                writer.Write(1);        // number of nodes
+                writer.Write(12.5);     // time
+                writer.Write(packetType);
+            }
+        }
+
+        [Fact]
+        public void Load_DropsANodeOfAnotherPacketType_SoThatTheDataSavesAgain()
+        {
+            WriteFileWithNodeOfType((uint)PacketType.ISP_NPL);
+
+            ReplayData data = new ReplayData();
+            data.Load(_path);
+            Assert.Empty(data.Players[0].DataNodes);
+            data.Save(_path);
+        }
+
+        [Fact]
+        public void Load_RefusesAnUndefinedPacketType()
+        {
+            WriteFileWithNodeOfType(999);
+
+            Assert.Throws<ReplayDataLoadException>(() => new ReplayData().Load(_path));
+        }
+
+        [Fact]
         public void Load_RefusesAFileWithAWrongHeader()
         {
             byte[] bytes = new byte[120];

@@ -177,7 +177,7 @@ namespace LFSRecord2.Model.Replay
             bfs.Write( _saveFileVersion );
 
             // Replay name
-            bfs.Write( FileHelper.StringToByteArray( ReplayName.PadRight( 64, '\0' ) ) );
+            bfs.Write( FileHelper.StringToByteArray( ReplayName.PadRight( 64, '\0' ).Substring( 0, 64 ) ) );
 
             // Misc data
             bfs.Write( ReplayLength );
@@ -378,11 +378,16 @@ namespace LFSRecord2.Model.Replay
                         try
                         {
                             PacketType t = (PacketType)Enum.ToObject( typeof( PacketType ), packet_type );
+                            if ( !Enum.IsDefined( typeof( PacketType ), t ) )
+                                throw new ArgumentOutOfRangeException( "packet_type" );
                         }
                         catch ( Exception e )
                         {
                             throw new ReplayDataLoadException( "Error loading replay data :\n\nInvalid packet type detected", e );
                         }
+
+                        // Only the type of such a node is stored, no packet: it is not kept, as it could not be saved again
+                        continue;
                     }
 
                     player.DataNodes.Add( node );
