@@ -85,6 +85,19 @@ namespace LFSRecord2.Tests
         }
 
         [Fact]
+        public void Redo_AfterANewUncommittedAction_CommitsItAndRedoesNothing()
+        {
+            Commit("a");
+            _undo.DoUndo();
+            _undo.AddUserAction(new LoggedAction("b", _log));
+
+            Assert.False(_undo.DoRedo());
+            Assert.True(_undo.DoUndo());
+            Assert.False(_undo.DoUndo());
+            Assert.Equal(new[] { "undo a", "undo b" }, _log);
+        }
+
+        [Fact]
         public void UndoAndRedo_WithNothingRecorded_ReturnFalse()
         {
             _undo.CommitUserActions();

@@ -58,11 +58,13 @@ namespace LFSRecord2.Model.Undo
         }
 
         /// <summary>
-        /// Redoes the actions of the last undone level, first action first
+        /// Redoes the actions of the last undone level, first action first.
+        /// Actions recorded since the last commit are committed first, which clears the redo levels.
         /// </summary>
         /// <returns>false if there was nothing to redo</returns>
         public bool DoRedo()
         {
+            CommitUserActions();
             if (_redoLevels.Count == 0)
             {
                 return false;
