@@ -483,7 +483,7 @@ namespace LFSRecord2.Model.ProjectStorage
             // read layers
             for (int layerIndex = 0; layerIndex < numLayers; layerIndex++)
             {
-                if (fs.Position + 36 > fs.Length)
+                if (fs.Position + 44 > fs.Length)
                     throw new ProjectLoadException("Error loading project :\n\nFile appears to be missing data");
 
                 string layerName = FileHelper.CharArrayToString(bfs.ReadChars(24));
@@ -613,7 +613,7 @@ namespace LFSRecord2.Model.ProjectStorage
                     }
                     else if (valueType == LayerPropertyValueTypes.String)
                     {
-                        if (fs.Position + 8 + 72 * numKeyFrames > fs.Length)
+                        if (fs.Position + 64 + 72 * numKeyFrames > fs.Length)
                             throw new ProjectLoadException("Error loading project :\n\nFile appears to be missing data");
 
                         ((CompLayerPropertyString)prop).CurrentValue = FileHelper.CharArrayToString(bfs.ReadChars(64));
@@ -675,7 +675,7 @@ namespace LFSRecord2.Model.ProjectStorage
             // read audio tracks
             for (int audioIndex = 0; audioIndex < numAudio; audioIndex++)
             {
-                if (fs.Position + 36 > fs.Length)
+                if (fs.Position + 44 > fs.Length)
                     throw new ProjectLoadException("Error loading project :\n\nFile appears to be missing data");
 
                 string audioLayerName = FileHelper.CharArrayToString(bfs.ReadChars(24));

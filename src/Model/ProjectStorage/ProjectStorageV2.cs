@@ -15,7 +15,7 @@ namespace LFSRecord2.Model.ProjectStorage
 			bfs.Write(FileHelper.StringToByteArray("LFSRecord\0"));
 			bfs.Write((UInt16)2);	//project version (2)
 
-			bfs.Write(FileHelper.StringToByteArray(project.ProjectName.PadRight(22, '\0')));
+			bfs.Write(FileHelper.StringToByteArray(project.ProjectName.PadRight(22, '\0').Substring(0, 22)));
 
 			bfs.Write(0);	//4
 
@@ -34,9 +34,9 @@ namespace LFSRecord2.Model.ProjectStorage
 			bfs.Write('\0');
 
 			//Write inSim data
-			bfs.Write(FileHelper.StringToByteArray(project.InSimIP.PadRight(16, '\0')));	//16 bytes
+			bfs.Write(FileHelper.StringToByteArray(project.InSimIP.PadRight(16, '\0').Substring(0, 16)));	//16 bytes
 			bfs.Write(project.InSimPort);	//2
-			bfs.Write(FileHelper.StringToByteArray(project.InSimAdminPassword.PadRight(16, '\0')));	//16
+			bfs.Write(FileHelper.StringToByteArray(project.InSimAdminPassword.PadRight(16, '\0').Substring(0, 16)));	//16
 
 			byte bytevalue = 0;
 			if (project.RecordFullScreenOverride) bytevalue++;
@@ -62,7 +62,7 @@ namespace LFSRecord2.Model.ProjectStorage
 			foreach (CompLayerBase b in project.Layers)
 			{
 				//Name
-				bfs.Write(FileHelper.StringToByteArray(b.LayerName.PadRight(24, '\0')));
+				bfs.Write(FileHelper.StringToByteArray(b.LayerName.PadRight(24, '\0').Substring(0, 24)));
 
 				bfs.Write((byte)b.LayerType);
 				bytevalue = 0;
@@ -166,11 +166,11 @@ namespace LFSRecord2.Model.ProjectStorage
 					}
 					else if (h.PropertyValueType == LayerPropertyValueTypes.String)
 					{
-						bfs.Write(FileHelper.StringToByteArray(((CompLayerPropertyString)h).CurrentValue.PadRight(64, '\0')));
+						bfs.Write(FileHelper.StringToByteArray(((CompLayerPropertyString)h).CurrentValue.PadRight(64, '\0').Substring(0, 64)));
 
 						foreach (CustomStringKeyFrame l in h.KeyFrames)
 						{
-							bfs.Write(FileHelper.StringToByteArray(l.Value.PadRight(64, '\0')));
+							bfs.Write(FileHelper.StringToByteArray(l.Value.PadRight(64, '\0').Substring(0, 64)));
 
 							//64 + 4 = 68
 							bfs.Write(l.FrameNum);
