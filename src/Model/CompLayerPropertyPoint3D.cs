@@ -159,9 +159,12 @@ namespace LFSRecord2.Model
         public override void HandleNewPropertyBinding(CompLayerPropertyBase prop)
         {
             CompLayerPropertyPoint3D tProp = (CompLayerPropertyPoint3D)prop;
+            bool valueLock = _valueLock; //the bound values are taken whole, the lock would shift the other axes
+            _valueLock = false;
             CurrentXValue = tProp.CurrentXValue;
             CurrentYValue = tProp.CurrentYValue;
             CurrentZValue = tProp.CurrentZValue;
+            _valueLock = valueLock;
             ParentLayer.UpdatedCurrentValues = CompLayerPropertyUpdateTypes.Position | CompLayerPropertyUpdateTypes.Rotation;
             ParentLayer.DoneUpdatingCurrentValues = !ParentLayer.DoneUpdatingCurrentValues;
             RemoveCurrentValueListener();
@@ -170,6 +173,8 @@ namespace LFSRecord2.Model
 
         private void prop_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
+            bool valueLock = _valueLock; //the bound values are taken whole, the lock would shift the other axes
+            _valueLock = false;
             if (e.PropertyName == "CurrentXValue")
             {
                 this.CurrentXValue = ((CompLayerPropertyPoint3D)sender).CurrentXValue;
@@ -182,6 +187,7 @@ namespace LFSRecord2.Model
             {
                 this.CurrentZValue = ((CompLayerPropertyPoint3D)sender).CurrentZValue;
             }
+            _valueLock = valueLock;
             if (e.PropertyName == "CurrentXValue" || e.PropertyName == "CurrentYValue" || e.PropertyName == "CurrentZValue")
             {
                 if (((CompLayerPropertyPoint3D)sender).PropertyName == "Look At")
@@ -428,9 +434,12 @@ namespace LFSRecord2.Model
             }
             else
             {
+                bool valueLock = _valueLock; //the key's point is taken whole, the lock would shift the other axes
+                _valueLock = false;
                 this.CurrentXValue = pt.X;
                 this.CurrentYValue = pt.Y;
                 this.CurrentZValue = pt.Z;
+                _valueLock = valueLock;
                 return true;
             }
         }

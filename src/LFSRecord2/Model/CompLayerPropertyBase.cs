@@ -14,7 +14,7 @@ namespace LFSRecord2.Model
         protected bool _isAnimated;
         private bool _isSelected;
         private bool _hasSelectedKeyFrames;
-        private bool _valueLock;
+        protected bool _valueLock;
         private bool _boundPropertyIgnoreParent;
         private bool _hasPreFrames;
         private bool _hasPostFrames;
