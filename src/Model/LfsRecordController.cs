@@ -650,29 +650,34 @@ namespace LFSRecord2.Model
             insim.Send(packet);
             if ((double)FrameIndex / (double)project.FPS >= (double)project.ProjectLength)
             {
-                PlaybackState = PlaybackStates.Stopped;
+                StopPlayback();
             }
         }
         
         public static void OnNextTimerTick(object sender, ElapsedEventArgs e)
         {
-            if ((double)FrameIndex / (double)project.FPS >= (double)project.ProjectLength)
+            lock (PlaybackStopWatch) //ticks run on pool threads and may overlap
             {
-                StopPlayback();
-                return;
-            }
+                if (PlaybackState != PlaybackStates.Playing && PlaybackState != PlaybackStates.PlayingReplay) return; //a tick that was already queued when playback stopped
 
-            int oldFrame = FrameIndex;
-            _elapsedMilliseconds += PlaybackStopWatch.ElapsedMilliseconds;
-            TimelineIndex += PlaybackStopWatch.ElapsedMilliseconds;
-            FrameIndex = (int)((double)TimelineIndex / (double)_frameTime);
-            PlaybackStopWatch.Reset();
-            PlaybackStopWatch.Start();
+                if ((double)FrameIndex / (double)project.FPS >= (double)project.ProjectLength)
+                {
+                    StopPlayback();
+                    return;
+                }
 
-            if (FrameIndex > oldFrame)
-            {
-                ServicesFactory.EventService.GetEvent<FrameIndexChangedEvent>().Publish(new FrameIndexChangedEventArgs() { Sender = null, NewFrameIndex = FrameIndex, ElapsedTime = _elapsedMilliseconds, UpdateCurrentValues = true});
-                _elapsedMilliseconds = 0.0;
+                int oldFrame = FrameIndex;
+                _elapsedMilliseconds += PlaybackStopWatch.ElapsedMilliseconds;
+                TimelineIndex += PlaybackStopWatch.ElapsedMilliseconds;
+                FrameIndex = (int)((double)TimelineIndex / (double)_frameTime);
+                PlaybackStopWatch.Reset();
+                PlaybackStopWatch.Start();
+
+                if (FrameIndex > oldFrame)
+                {
+                    ServicesFactory.EventService.GetEvent<FrameIndexChangedEvent>().Publish(new FrameIndexChangedEventArgs() { Sender = null, NewFrameIndex = FrameIndex, ElapsedTime = _elapsedMilliseconds, UpdateCurrentValues = true});
+                    _elapsedMilliseconds = 0.0;
+                }
             }
         }
         
