@@ -342,6 +342,7 @@ namespace LFSRecord2.Model.Replay
             if (bStepRecordTime)
             {
               RInfo[_currentRInfoIndex].CurRecordTime += (LfsRecordController.LfsState.InSimVersion <= 4) ? 0.05 : 0.04;
+              RData.CurRecordTime = RInfo[_currentRInfoIndex].CurRecordTime;
             }
 
             if (RInfo[_currentRInfoIndex].CurRecordTime >= RInfo[_currentRInfoIndex].RecordEndTime)
@@ -416,6 +417,7 @@ namespace LFSRecord2.Model.Replay
       {
         _insim.Send(SmallType.SMALL_NLI, 0);
         _insim.Unbind<IS_RIP>(onReplayConfirm);
+        _insim.Unbind<IS_NPL>(CollectPlayer);
         _insim.PacketReceived -= new EventHandler<PacketEventArgs>(insim_PacketReceived);
         LfsRecordController.PauseLFS(true);
       }
