@@ -25,7 +25,7 @@ namespace LFSRecord2.Misc
 
 		// Destructor
 		~EndianMemoryMappedFile() {
-			Dispose(true);
+			Dispose(false);
 		}
 
 		// Dispose & Protected Dispose methods
