@@ -319,6 +319,10 @@ namespace LFSRecord2.View.Structures
                 PositionSubFrameRectangles.Source = new DrawingImage(GD2);
                 PositionSubFrameRectangles.RenderTransform = new TranslateTransform(GD2.Bounds.Left, GD2.Bounds.Top);
             }
+            else
+            {
+                PositionSubFrameRectangles.Source = null;
+            }
             sg.Freeze();
             geometryGroup.Children.Add(sg);
 
@@ -369,6 +373,7 @@ namespace LFSRecord2.View.Structures
                 cLayer.IsSelected = true;
             }
 
+            Application.Current.MainWindow.CaptureMouse();
             Application.Current.MainWindow.MouseMove += new MouseEventHandler(Crosshair_MouseMove);
             Application.Current.MainWindow.MouseUp += new MouseButtonEventHandler(Crosshair_MouseUp);
             _prevPoint = e.GetPosition(null);
@@ -386,6 +391,7 @@ namespace LFSRecord2.View.Structures
 
             e.Handled = true;
             this.IsHitTestVisible = true;
+            Application.Current.MainWindow.ReleaseMouseCapture();
             Application.Current.MainWindow.MouseMove -= new MouseEventHandler(Crosshair_MouseMove);
             Application.Current.MainWindow.MouseUp -= new MouseButtonEventHandler(Crosshair_MouseUp);
 
@@ -433,7 +439,7 @@ namespace LFSRecord2.View.Structures
 
             objectMoveVec = rotMat.Transform(objectMoveVec);
 
-            _objectMoveVec = _objectMoveVec + objectMoveVec;
+            _objectMoveVec = _objectMoveVec + objectMoveVec / Scale;
 
             CompLayerPropertyPoint3D CPP = (CompLayerPropertyPoint3D)cLayer.Properties[1];
 

@@ -517,7 +517,7 @@ namespace LFSRecord2.View.ViewportStructures
 
 				matrix.Invert();
 
-				if (!Keyboard.IsKeyDown(Key.LeftCtrl) && !Keyboard.IsKeyDown(Key.RightCtrl))
+				if (inDist != 0 && !Keyboard.IsKeyDown(Key.LeftCtrl) && !Keyboard.IsKeyDown(Key.RightCtrl))
 				{ // Apply auto tangents.
 					double angleDiff = Math.Atan2(usPosOut.Y, usPosOut.X) - Math.Atan2(usPosIn.Y, usPosIn.X);
 
@@ -551,7 +551,7 @@ namespace LFSRecord2.View.ViewportStructures
 
 				matrix.Invert();
 
-				if (!Keyboard.IsKeyDown(Key.LeftCtrl) && !Keyboard.IsKeyDown(Key.RightCtrl))
+				if (outDist != 0 && !Keyboard.IsKeyDown(Key.LeftCtrl) && !Keyboard.IsKeyDown(Key.RightCtrl))
 				{ // Apply auto tangents.
 					double angleDiff = Math.Atan2(usPosIn.Y, usPosIn.X) - Math.Atan2(usPosOut.Y, usPosOut.X);
 

@@ -351,6 +351,7 @@ namespace LFSRecord2.View.ViewportStructures
             }
             else
             {
+                targetImage.Source = null;
                 for (int i = 0; i < pointCache.Count; i++)
                 {
                     point = parentMatrix.Transform(pointCache[i].Value);
@@ -418,6 +419,7 @@ namespace LFSRecord2.View.ViewportStructures
                 _propDrag.IsSelected = true;
             }
 
+            Application.Current.MainWindow.CaptureMouse();
             Application.Current.MainWindow.MouseMove += new MouseEventHandler(Crosshair_MouseMove);
             Application.Current.MainWindow.MouseUp += new MouseButtonEventHandler(Crosshair_MouseUp);
             _prevPoint = e.GetPosition(null);
@@ -433,6 +435,7 @@ namespace LFSRecord2.View.ViewportStructures
         {
             e.Handled = true;
             IsHitTestVisible = true;
+            Application.Current.MainWindow.ReleaseMouseCapture();
             Application.Current.MainWindow.MouseMove -= new MouseEventHandler(Crosshair_MouseMove);
             Application.Current.MainWindow.MouseUp -= new MouseButtonEventHandler(Crosshair_MouseUp);
 
@@ -566,6 +569,8 @@ namespace LFSRecord2.View.ViewportStructures
                         poiProp.CurrentYValue -= diff.Y / Scale;
                         poiProp.CurrentZValue -= diff.Z / Scale;
                         poiProp.OnCurrentValueChange();
+                        _poiSecondaryMoveVec += diff / Scale;
+                        _poiSecondaryMoved = true;
                     }
                 }
             }

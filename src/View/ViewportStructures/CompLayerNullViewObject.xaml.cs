@@ -290,6 +290,8 @@ namespace LFSRecord2.View.ViewportStructures
 				PositionSubFrameRectangles.Source = new DrawingImage(gd_rect);
 				PositionSubFrameRectangles.RenderTransform = new TranslateTransform(gd_rect.Bounds.Left, gd_rect.Bounds.Top);
 			}
+			else
+				PositionSubFrameRectangles.Source = null;
 
 			sg.Freeze();
 			g.Children.Add(sg);
@@ -332,6 +334,7 @@ namespace LFSRecord2.View.ViewportStructures
 				null_layer.IsSelected = true;
 			}
 			
+			Application.Current.MainWindow.CaptureMouse();
 			Application.Current.MainWindow.MouseMove += Crosshair_MouseMove;
 			Application.Current.MainWindow.MouseUp += Crosshair_MouseUp;
 			_prevPoint = e.GetPosition(null);
@@ -351,6 +354,7 @@ namespace LFSRecord2.View.ViewportStructures
 
 			e.Handled = true;
 			this.IsHitTestVisible = true;
+			Application.Current.MainWindow.ReleaseMouseCapture();
 			Application.Current.MainWindow.MouseMove -= Crosshair_MouseMove;
 			Application.Current.MainWindow.MouseUp -= Crosshair_MouseUp;
 

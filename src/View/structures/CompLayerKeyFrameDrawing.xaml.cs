@@ -315,7 +315,7 @@ namespace LFSRecord2.View.Structures
             tM.Invert();
             tVec = tM.Transform(tVec);
             _objectHasMoved = true;
-            _objectMoveVec += tVec;
+            _objectMoveVec += tVec / Scale;
             LFSRecordController.project.TranslateSelectedKeyFrames(tVec.X / Scale, tVec.Y / Scale, tVec.Z / Scale);
         }
         #endregion
@@ -407,7 +407,7 @@ namespace LFSRecord2.View.Structures
                 tOutBz = new Vector(tO1.X, tO1.Y);
 
                 tM.Invert();
-                if (!Keyboard.IsKeyDown(Key.LeftCtrl) && !Keyboard.IsKeyDown(Key.RightCtrl))
+                if (tref != 0.0 && !Keyboard.IsKeyDown(Key.LeftCtrl) && !Keyboard.IsKeyDown(Key.RightCtrl))
                 {
                     double initialAngle = Math.Atan2(tOutBz.Y, tOutBz.X) - Math.Atan2(tInBz.Y, tInBz.X); // Get the angle between Bezier control out and Bezier Control In.
                     tInBz = new Vector(p.X, p.Y);   // Get new Bezier In on the screen.
@@ -433,7 +433,7 @@ namespace LFSRecord2.View.Structures
                 tInBz = new Vector(tI1.X, tI1.Y);
 
                 tM.Invert();
-                if (!Keyboard.IsKeyDown(Key.LeftCtrl) && !Keyboard.IsKeyDown(Key.RightCtrl))
+                if (tref != 0.0 && !Keyboard.IsKeyDown(Key.LeftCtrl) && !Keyboard.IsKeyDown(Key.RightCtrl))
                 {
                     double initialAngle = Math.Atan2(tInBz.Y, tInBz.X) - Math.Atan2(tOutBz.Y, tOutBz.X); // Get the angle between Bezier control out and Bezier Control In.
                     tOutBz = new Vector(p.X, p.Y);   // Get new Bezier Out on the screen.

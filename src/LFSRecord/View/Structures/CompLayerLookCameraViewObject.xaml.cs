@@ -185,6 +185,7 @@ namespace LFSRecord2.View.Structures
             {
                 redraw();
                 DrawSubRectangles(PositionSubFrameRectangles, PositionPointCache);
+                DrawSubRectangles(POISubFrameRectangles, POIPointCache);
             }
 
             var layer = (CompLayerLookCamera) DataContext;
@@ -474,6 +475,10 @@ namespace LFSRecord2.View.Structures
                 targetImage.RenderTransform = new TranslateTransform(geomDrawing.Bounds.Left,
                     geomDrawing.Bounds.Top);
             }
+            else
+            {
+                targetImage.Source = null;
+            }
 
             geomStreamThick.Freeze();
             geom.Children.Add(geomStreamThick);
@@ -539,6 +544,7 @@ namespace LFSRecord2.View.Structures
 
 
             // set up handlers to detect mouse movement and up events
+            Application.Current.MainWindow.CaptureMouse();
             Application.Current.MainWindow.MouseMove += Crosshair_MouseMove;
             Application.Current.MainWindow.MouseUp += Crosshair_MouseUp;
 
@@ -559,6 +565,7 @@ namespace LFSRecord2.View.Structures
 
             // remove mouse move capture down and up
 
+            Application.Current.MainWindow.ReleaseMouseCapture();
             Application.Current.MainWindow.MouseMove -= Crosshair_MouseMove;
             Application.Current.MainWindow.MouseUp -= Crosshair_MouseUp;
 
@@ -619,8 +626,8 @@ namespace LFSRecord2.View.Structures
             delta = transMatrix.Transform(delta);
 
 
-            // accumulate delta (unscaled)
-            _objectMoveVec += delta;
+            // accumulate delta (scaled, as the move below)
+            _objectMoveVec += delta/Scale;
 
 
             // no underlying keyframe found at the current time

@@ -317,6 +317,10 @@ namespace LFSRecord2.View.ViewportStructures
                 targetImage.Source = new DrawingImage(subRGeometryDrawing);
                 targetImage.RenderTransform = new TranslateTransform(subRGeometryDrawing.Bounds.Left, subRGeometryDrawing.Bounds.Top);
             }
+            else
+            {
+                targetImage.Source = null;
+            }
 
             streamGeo.Freeze();
             PositionPath.Data = streamGeo;
@@ -361,6 +365,7 @@ namespace LFSRecord2.View.ViewportStructures
                 layer.IsSelected = true;
             }
 
+            Application.Current.MainWindow.CaptureMouse();
             Application.Current.MainWindow.MouseMove += Crosshair_MouseMove;
             Application.Current.MainWindow.MouseUp += Crosshair_MouseUp;
             _prevPoint = e.GetPosition(null);
@@ -373,6 +378,7 @@ namespace LFSRecord2.View.ViewportStructures
         {
             e.Handled = true;
             this.IsHitTestVisible = true;
+            Application.Current.MainWindow.ReleaseMouseCapture();
             Application.Current.MainWindow.MouseMove -= Crosshair_MouseMove;
             Application.Current.MainWindow.MouseUp -= Crosshair_MouseUp;
 
