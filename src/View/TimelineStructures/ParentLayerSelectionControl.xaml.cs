@@ -66,6 +66,11 @@ namespace LFSRecord2.View.TimelineStructures
             this.WriteLabel();
         }
 
+        private void Grid_Unloaded(object sender, RoutedEventArgs e)
+        {
+            ((CompLayerBase)this.DataContext).PropertyChanged -= new System.ComponentModel.PropertyChangedEventHandler(Layer_PropertyChanged);
+        }
+
         private void Layer_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             if (e.PropertyName == "ParentLayer")

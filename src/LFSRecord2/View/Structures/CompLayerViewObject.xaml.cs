@@ -15,6 +15,8 @@ namespace LFSRecord2.View.Structures
 
         private void CompLayerViewObject_Loaded(object sender, RoutedEventArgs e)
         {
+            if (Children.Count > 0) return; // loaded again: the layer's view object is already here
+
             // move to center
             RenderTransform = new System.Windows.Media.TranslateTransform(1280, 1280);
 

@@ -33,6 +33,11 @@ namespace LFSRecord2.View.Structures
             SetToolTip();
         }
 
+        void Grid_Unloaded(object sender, RoutedEventArgs e)
+        {
+            ((Model.CompLayerPropertyBase)this.DataContext).PropertyChanged -= new PropertyChangedEventHandler(PropertyValueBindingControl_PropertyChanged);
+        }
+
         void PropertyValueBindingControl_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             SetToolTip();

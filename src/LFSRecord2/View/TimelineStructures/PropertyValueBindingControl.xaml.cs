@@ -25,6 +25,9 @@ namespace LFSRecord2.View.TimelineStructures {
             ((CompLayerPropertyBase)this.DataContext).PropertyChanged +=new System.ComponentModel.PropertyChangedEventHandler(PropertyValueBindingControl_PropertyChanged);
             SetToolTip();
         }
+        private void Grid_Unloaded(object sender, RoutedEventArgs e) {
+            ((CompLayerPropertyBase)this.DataContext).PropertyChanged -= new System.ComponentModel.PropertyChangedEventHandler(PropertyValueBindingControl_PropertyChanged);
+        }
         private void PropertyValueBindingControl_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e) {
             SetToolTip();
         }
