@@ -121,6 +121,7 @@ namespace LFSRecord2.ViewModel
 		/// <param name="e"></param>
 		void OnMyWorldCamChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
 		{
+			if (e.PropertyName != "WorldCam") return;
 			ServicesFactory.EventService.GetEvent<WorldCamChangedEvent>().Publish(
 				new WorldCamChangedEventArgs { Sender = this, Cam = this.WorldCam });
 		}

@@ -36,6 +36,7 @@ namespace LFSRecord2.View
 		private System.Windows.Media.Media3D.Model3DGroup _mgTrack = new System.Windows.Media.Media3D.Model3DGroup();
 		private List<LFSRecord2.View.ThreeD.Layer3DObject> _mvLayerObjects = new List<LFSRecord2.View.ThreeD.Layer3DObject>();
 		private System.ComponentModel.BackgroundWorker _trackMeshImportWorker = new System.ComponentModel.BackgroundWorker();
+		private bool _trackMeshImportPending;
 
 		private System.Windows.Media.Media3D.PerspectiveCamera _cam3D = new System.Windows.Media.Media3D.PerspectiveCamera();
 		private System.Windows.Media.Media3D.DirectionalLight _sunLight;
@@ -105,6 +106,7 @@ namespace LFSRecord2.View
 
 		private void bgWorkerTrackMesh_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
+			if (_trackMeshImportPending) { _trackMeshImportPending = false; _trackMeshImportWorker.RunWorkerAsync(); return; }
 			if (e.Error != null)
 			{
 				MessageBox.Show(e.Error.Message);
@@ -274,7 +276,8 @@ namespace LFSRecord2.View
 		{
 			if (string.IsNullOrEmpty(CurrentTrack)) { return; }
 
-			_trackMeshImportWorker.RunWorkerAsync();
+			if (_trackMeshImportWorker.IsBusy) { _trackMeshImportPending = true; }
+			else { _trackMeshImportWorker.RunWorkerAsync(); }
 
 			string bitmapFileName = LfsRecordController.StartupDirectory + @"\data\bitmaps\tracks\" + CurrentTrack.Replace(" ", "_") + ".png";
 

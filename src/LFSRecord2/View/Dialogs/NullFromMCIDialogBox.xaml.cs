@@ -133,6 +133,7 @@ namespace LFSRecord2.View.Dialogs
                         {
                             recordWindowDataTemplate.SelectedReplaySectionIndex = i;
                             recordWindowDataTemplate.ReplayName = recordWindowDataTemplate.AvailableReplaySections[i].ReplayName;
+                            SelectionName.Text = "Selected Replay : " + recordWindowDataTemplate.ReplayName;
 
                             currentGridItem.IsSelected = true;
 

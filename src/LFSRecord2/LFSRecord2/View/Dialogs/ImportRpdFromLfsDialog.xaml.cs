@@ -123,6 +123,9 @@ namespace LFSRecord2.View.Dialogs
         {
             ImportRpdFromLfs importRpd = (ImportRpdFromLfs)DataContext;
             importRpd.ReplayCheckCompleted -= new ReplayCheckCompletedEventHandler(importRpd_ReplayCheckCompleted);
+            importRpd.ReplayRecordingError -= new ReplayRecordingErrorEventHandler(importRpd_ReplayRecordingError);
+            importRpd.ReplayRecordingCompleted -= new ReplayRecordingCompletedEventHandler(importRpd_ReplayRecordingCompleted);
+            importRpd.ReplayRecordingProgress -= new EventHandler<ReplayRecordingProgessEventArgs>(importRpd_ReplayRecordingProgress);
             importRpd.Cancel();
         }
  

@@ -153,6 +153,7 @@ namespace LFSRecord2.View.TimelineStructures
 
         private void ShowInputBox()
         {
+            _origValue = Value;
             InputBox.FontSize = FontSize;
             if (DisplayType == ValueEditControlDisplayTypes.FrameTimestamp)
             {
@@ -168,7 +169,7 @@ namespace LFSRecord2.View.TimelineStructures
             InputBox.SelectAll();
             InputBox.Focus();
 
-            _newInput = ValueLabel.Text;
+            _newInput = InputBox.Text;
             _caretIndex = _newInput.Length;
             InputBox.TextChanged += new TextChangedEventHandler(InputBox_TextChanged);
             InputBox.KeyDown += new System.Windows.Input.KeyEventHandler(InputBox_KeyDown);
