@@ -35,7 +35,7 @@ namespace LFSRecord2.Model
 
         public double CurrentXValue
         {
-            get { return (double)_currentXValue; }
+            get { return _currentXValue; }
             set
             {
                 double temp = this._currentXValue;
@@ -67,7 +67,7 @@ namespace LFSRecord2.Model
 
         public double CurrentYValue
         {
-            get { return (double)_currentYValue; }
+            get { return _currentYValue; }
             set
             {
                 double temp = this._currentYValue;
@@ -99,7 +99,7 @@ namespace LFSRecord2.Model
 
         public double CurrentZValue
         {
-            get { return (double)_currentZValue; }
+            get { return _currentZValue; }
             set
             {
                 double temp = this._currentZValue;
