@@ -18,7 +18,7 @@ namespace LFSRecord2.Model
         public double DefaultValue { get; private set; }
         public double CurrentValue
         {
-            get { return (double)_currentValue; }
+            get { return _currentValue; }
             set
             {
                 if (value < MinValue)
