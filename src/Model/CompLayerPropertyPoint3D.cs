@@ -462,7 +462,7 @@ namespace LFSRecord2.Model
             }
 
             Collection<Point3DFrameCacheObject> positions = new Collection<Point3DFrameCacheObject>();
-            Point3DFrameCacheObject[] temp;
+            Point3DFrameCacheObject[] section;
             CustomPoint3DKeyFrame prevKey = null;
 
             foreach (CustomPoint3DKeyFrame currKey in KeyFrames)
@@ -488,34 +488,34 @@ namespace LFSRecord2.Model
                     if ((prevKey.Options & CustomKeyFrameOptions.Hold) > 0)
                     {
                         int diff = (currKey.FrameNum - prevKey.FrameNum);
-                        temp = new Point3DFrameCacheObject[diff];
+                        section = new Point3DFrameCacheObject[diff];
                         for (int i = 0; i < diff; i++)
                         {
-                            temp[i] = new Point3DFrameCacheObject() { Value = prevKey.Value };
+                            section[i] = new Point3DFrameCacheObject() { Value = prevKey.Value };
                         }
                     }
                     else if (prevKey.InterpolationTypeOut == KeyFrameInterpolationTypes.Bezier || currKey.InterpolationTypeIn == KeyFrameInterpolationTypes.Bezier)
                     {
-                        temp = CustomPoint3DInterpolation.createBezierSection(prevKey, currKey);
+                        section = CustomPoint3DInterpolation.createBezierSection(prevKey, currKey);
                     }
                     else
                     {
                         prevKey.DistanceToNextKeyFrame = MathHelper.PointDistance(prevKey.Value, currKey.Value);
-                        temp = CustomPoint3DInterpolation.createLinearSection(prevKey, currKey);
+                        section = CustomPoint3DInterpolation.createLinearSection(prevKey, currKey);
                     }
                     prevKey = currKey;
-                    for (int i = 0; i < temp.Length; i++)
+                    for (int i = 0; i < section.Length; i++)
                     {
-                        positions.Add(temp[i]);
+                        positions.Add(section[i]);
                     }
                 }
             }
 
             //lastframe
-            Point3DFrameCacheObject temp2 = new Point3DFrameCacheObject();
-            temp2.Value = prevKey.Value;
-            temp2.BezierTime = 0.0;
-            positions.Add(temp2);
+            Point3DFrameCacheObject lastFrame = new Point3DFrameCacheObject();
+            lastFrame.Value = prevKey.Value;
+            lastFrame.BezierTime = 0.0;
+            positions.Add(lastFrame);
 
             Point3DFrameCache = positions;
             if (this.PropertyName == "Position" || this.PropertyName == "Look At")
