@@ -333,7 +333,7 @@ namespace LFSRecord2.Model
 									if (bytesPerMonoSample == 1)
 									{
 										// Values are signed in 8 bit, hence this strange conversion
-										newVal = (ar.AudioStream.AudioType == WaveTypes.Aif) ? (sbyte)tempWord[3] / 128f : (Single)((tempWord[3] - 128) / 128f);
+										newVal = (ar.AudioStream.AudioType == WaveTypes.Aif) ? (sbyte)tempWord[3] / 128f : (tempWord[3] - 128) / 128f;
 									}
 									else
 									{
@@ -352,7 +352,7 @@ namespace LFSRecord2.Model
 										if (bytesPerMonoSample == 1)
 										{
 											// Values are signed in 8 bit, hence this strange conversion
-											newVal += ((ar.AudioStream.AudioType == WaveTypes.Aif) ? (sbyte)tempWord[3] / 128f : (Single)((tempWord[3] - 128) / 128f)) * 0.75f;
+											newVal += ((ar.AudioStream.AudioType == WaveTypes.Aif) ? (sbyte)tempWord[3] / 128f : (tempWord[3] - 128) / 128f) * 0.75f;
 										}
 										else
 										{
@@ -373,7 +373,7 @@ namespace LFSRecord2.Model
 									if (bytesPerMonoSample == 1)
 									{
 										// Values are signed in 8 bit, hence this strange conversion
-										newVal = (ar.AudioStream.AudioType == WaveTypes.Aif) ? (sbyte)tempWord[3] / 128f : (Single)((tempWord[3] - 128) / 128f);
+										newVal = (ar.AudioStream.AudioType == WaveTypes.Aif) ? (sbyte)tempWord[3] / 128f : (tempWord[3] - 128) / 128f;
 									}
 									else
 									{
