@@ -648,7 +648,7 @@ namespace LFSRecord2.Model
             packet.BMP = project.ProjectName + "_" + FrameIndex;
             if (SafeRecordingDelay > 0) System.Threading.Thread.Sleep(SafeRecordingDelay);
             insim.Send(packet);
-            if ((double)FrameIndex / (double)project.FPS >= (double)project.ProjectLength)
+            if ((double)FrameIndex / (double)project.FPS >= project.ProjectLength)
             {
                 StopPlayback();
             }
@@ -660,7 +660,7 @@ namespace LFSRecord2.Model
             {
                 if (PlaybackState != PlaybackStates.Playing && PlaybackState != PlaybackStates.PlayingReplay) return; //a tick that was already queued when playback stopped
 
-                if ((double)FrameIndex / (double)project.FPS >= (double)project.ProjectLength)
+                if ((double)FrameIndex / (double)project.FPS >= project.ProjectLength)
                 {
                     StopPlayback();
                     return;
@@ -669,7 +669,7 @@ namespace LFSRecord2.Model
                 int oldFrame = FrameIndex;
                 _elapsedMilliseconds += PlaybackStopWatch.ElapsedMilliseconds;
                 TimelineIndex += PlaybackStopWatch.ElapsedMilliseconds;
-                FrameIndex = (int)((double)TimelineIndex / (double)_frameTime);
+                FrameIndex = (int)(TimelineIndex / (double)_frameTime);
                 PlaybackStopWatch.Reset();
                 PlaybackStopWatch.Start();
 
