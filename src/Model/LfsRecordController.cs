@@ -292,7 +292,7 @@ namespace LFSRecord2.Model
             return true;
         }
 
-        /// <param name="flag">set by the look camera view for a key it adds while dragging; nothing shows what it should change, so it is not used</param>
+        /// <param name="flag">set by the look camera view for a key it adds while dragging; not used</param>
         public static void RecordUserAction(UserActionBase action, bool flag = false)
         {
             Undo.AddUserAction(action);
