@@ -48,8 +48,8 @@ namespace LFSRecord2.Model
 			this.Properties.Add(new CompLayerPropertyDouble(this, (int)PropertyTypes.Roll, "Roll", 0, LayerPropertyValueMeaning.Degrees));
 			this.Properties.Add(new CompLayerPropertyDouble(this, (int)PropertyTypes.Fov, "FOV", 60, LayerPropertyValueMeaning.Generic));
 
-			((CompLayerPropertyDouble)this.Properties[5]).MinValue = 10;
-			((CompLayerPropertyDouble)this.Properties[5]).MaxValue = 120;
+			((CompLayerPropertyDouble)this.Properties[(int)PropertyTypes.Fov]).MinValue = 10;
+			((CompLayerPropertyDouble)this.Properties[(int)PropertyTypes.Fov]).MaxValue = 120;
 
 			this.SetCurrentTransformMatrix();
 		}
