@@ -59,17 +59,17 @@ namespace LFSRecord2.Model
 			Matrix3D globalMatrixInit = new Matrix3D();
 
 			// rotate
-			Point3D orientation = (Point3D)((CompLayerPropertyPoint3D)this.Properties[(int)PropertyTypes.Orientation]).GetValueAtFrame(frame);
+			Point3D orientation = (Point3D)this.Properties[(int)PropertyTypes.Orientation].GetValueAtFrame(frame);
 			globalMatrixInit.Rotate(new Quaternion(new Vector3D(0, 1, 0), orientation.Y));
 			globalMatrixInit.Rotate(new Quaternion(new Vector3D(0, 0, 1), orientation.Z));
 			globalMatrixInit.Rotate(new Quaternion(new Vector3D(1, 0, 0), orientation.X));
 
-			globalMatrixInit.Rotate(new Quaternion(new Vector3D(0, 1, 0), (double)((CompLayerPropertyDouble)this.Properties[(int)PropertyTypes.Roll]).GetValueAtFrame(frame)));
-			globalMatrixInit.Rotate(new Quaternion(new Vector3D(1, 0, 0), (double)((CompLayerPropertyDouble)this.Properties[(int)PropertyTypes.Pitch]).GetValueAtFrame(frame)));
-			globalMatrixInit.Rotate(new Quaternion(new Vector3D(0, 0, 1), (double)((CompLayerPropertyDouble)this.Properties[(int)PropertyTypes.Heading]).GetValueAtFrame(frame)));
+			globalMatrixInit.Rotate(new Quaternion(new Vector3D(0, 1, 0), (double)this.Properties[(int)PropertyTypes.Roll].GetValueAtFrame(frame)));
+			globalMatrixInit.Rotate(new Quaternion(new Vector3D(1, 0, 0), (double)this.Properties[(int)PropertyTypes.Pitch].GetValueAtFrame(frame)));
+			globalMatrixInit.Rotate(new Quaternion(new Vector3D(0, 0, 1), (double)this.Properties[(int)PropertyTypes.Heading].GetValueAtFrame(frame)));
 
 			// translation needs to be done last, so that we rotate around the camera axis, not the world axis
-			Point3D position = (Point3D)((CompLayerPropertyPoint3D)this.Properties[(int)PropertyTypes.Position]).GetValueAtFrame(frame);
+			Point3D position = (Point3D)this.Properties[(int)PropertyTypes.Position].GetValueAtFrame(frame);
 			globalMatrixInit.Translate(new Vector3D(position.X, position.Y, position.Z));
 
 			return globalMatrixInit;

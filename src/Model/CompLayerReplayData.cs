@@ -59,8 +59,8 @@ namespace LFSRecord2.Model
         {
             Matrix3D thisMatrix = Matrix3D.Identity;
 
-            thisMatrix.Rotate(new Quaternion(new Vector3D(0, 0, 1), (double)((CompLayerPropertyDoubleRD)Properties[(int)PropertyTypes.Heading]).GetValueAtFrame(frame)));
-            Point3D p = (Point3D)((CompLayerPropertyPoint3DRD)Properties[(int)PropertyTypes.Position]).GetValueAtFrame(frame);
+            thisMatrix.Rotate(new Quaternion(new Vector3D(0, 0, 1), (double)Properties[(int)PropertyTypes.Heading].GetValueAtFrame(frame)));
+            Point3D p = (Point3D)Properties[(int)PropertyTypes.Position].GetValueAtFrame(frame);
             thisMatrix.Translate(new Vector3D(p.X, p.Y, p.Z));
 
             return thisMatrix;
