@@ -224,8 +224,7 @@ namespace LFSRecord2.Model
       CustomRDKeyFrame keyFrame = (CustomRDKeyFrame)GetKeyAtTime(LfsRecordController.FrameIndex);
       if (keyFrame == null)
       {
-        keyFrame = (CustomRDKeyFrame) SetKeyAtCurrentTime(LfsRecordController.FrameIndex);
-        return keyFrame;
+        return SetKeyAtCurrentTime(LfsRecordController.FrameIndex);
       }
 
       //otherwise, just update the key's value with the current value

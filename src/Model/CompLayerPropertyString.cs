@@ -187,8 +187,7 @@ namespace LFSRecord2.Model
 			// Try to create or change a keyframe at the current time
 			CustomStringKeyFrame key = (CustomStringKeyFrame)GetKeyAtTime(LfsRecordController.FrameIndex);
 			if (key == null) {
-				key = (CustomStringKeyFrame)SetKeyAtCurrentTime(LfsRecordController.FrameIndex);
-				return key;
+				return SetKeyAtCurrentTime(LfsRecordController.FrameIndex);
 			}
 			else {
 				key.Value = CurrentValue;
