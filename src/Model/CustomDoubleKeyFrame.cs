@@ -58,11 +58,10 @@ namespace LFSRecord2.Model
 		// Data Structure for undo/redo redo functionality
 		public override KeyFrameDataBase DataStructure()
 		{
-			KeyFrameDoubleData data = new KeyFrameDoubleData { UniqueID = UniqueID, KeyFrameType = KeyFrameType, ParentPropertyIndex = ParentProperty.PropertyIndex,	
+			return new KeyFrameDoubleData { UniqueID = UniqueID, KeyFrameType = KeyFrameType, ParentPropertyIndex = ParentProperty.PropertyIndex,	
 				ParentLayerIndex = ParentLayer.LayerIndex, IsSelected = IsSelected, FrameNum = FrameNum, KeyFrameIndex = KeyFrameIndex, EaseInValue = EaseInValue,
 				EaseOutValue = EaseOutValue, InterpolationTypeIn = InterpolationTypeIn, InterpolationTypeOut = InterpolationTypeOut, Options = Options,
 				DistanceToNextKeyFrame = DistanceToNextKeyFrame, BezierTime = BezierTime, Value = _value };
-			return data;
 		}
 	}
 }

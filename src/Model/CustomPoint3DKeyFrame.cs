@@ -182,7 +182,7 @@ namespace LFSRecord2.Model
 		/// <returns></returns>
 		public override KeyFrameDataBase DataStructure()
 		{
-			KeyFramePoint3DData outputData = new KeyFramePoint3DData()
+			return new KeyFramePoint3DData()
 			{
 				UniqueID = UniqueID,
 				KeyFrameType = KeyFrameType,
@@ -202,7 +202,6 @@ namespace LFSRecord2.Model
 				BezierControlIn = BezierControlIn,
 				BezierControlOut = BezierControlOut
 			};
-			return outputData;
 		}
 	}
 }
