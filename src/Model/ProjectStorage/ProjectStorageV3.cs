@@ -170,17 +170,17 @@ namespace LFSRecord2.Model.ProjectStorage
             bfs.Write(FileHelper.StringToByteArray("LFSRecord\0"));
             bfs.Write((System.UInt16)3);
             bfs.Write(FileHelper.StringToByteArray(project.ProjectName.PadRight(22, '\0').Substring(0, 22)));       // projectname
-            bfs.Write((int)0);      // reserved
-            bfs.Write((int)0);      // reserved
+            bfs.Write(0);      // reserved
+            bfs.Write(0);      // reserved
             bfs.Write((byte)0);     // reserved
             bfs.Write((byte)0);     // reserved
-            bfs.Write((double)project.ProjectLength);
-            bfs.Write((byte)project.FPS);
+            bfs.Write(project.ProjectLength);
+            bfs.Write(project.FPS);
             bfs.Write((byte)0);     // reserved
             bfs.Write((byte)0);     // reserved
             bfs.Write((byte)0);     // reserved
             bfs.Write(FileHelper.StringToByteArray(project.InSimIP.PadRight(16, '\0')));
-            bfs.Write((UInt16)project.InSimPort);
+            bfs.Write(project.InSimPort);
             bfs.Write(FileHelper.StringToByteArray(project.InSimAdminPassword.PadRight(16, '\0')));
             byte flag = 0x00;
             if (project.RecordFullScreenOverride)
@@ -190,13 +190,13 @@ namespace LFSRecord2.Model.ProjectStorage
             if (project.Move3DAxesInvert)
                 flag += 0x04;
             bfs.Write(flag);
-            bfs.Write((byte)project.RecordStopHotkey);
+            bfs.Write(project.RecordStopHotkey);
             bfs.Write((byte)project.Layers.Count);
             bfs.Write((byte)project.MediaObjects.Count);
             bfs.Write((byte)project.AudioLayers.Count);
             bfs.Write((byte)0);     // reserved
-            bfs.Write((UInt16)project.RecordingWidth);
-            bfs.Write((UInt16)project.RecordingHeight);
+            bfs.Write(project.RecordingWidth);
+            bfs.Write(project.RecordingHeight);
             for (int n = 0; n < 16; n++)    // Next 16 reserved bytes
                 bfs.Write((byte)0);
             bfs.Write((sbyte)LfsRecordController.Mixer.CurrentWaveOutDevice);
@@ -280,22 +280,22 @@ namespace LFSRecord2.Model.ProjectStorage
                         // write key frames
                         foreach (CustomPoint3DKeyFrame key in p.KeyFrames)
                         {
-                            bfs.Write((double)key.Value.X);				// x position of point
-                            bfs.Write((double)key.Value.Y);				// y position of point
-                            bfs.Write((double)key.Value.Z);				// z position of point
-                            bfs.Write((int)key.FrameNum);				// frame number of key
-                            bfs.Write((double)key.EaseInValue);			// ease in percentage
-                            bfs.Write((double)key.EaseOutValue);		// ease out percentage
+                            bfs.Write(key.Value.X);				// x position of point
+                            bfs.Write(key.Value.Y);				// y position of point
+                            bfs.Write(key.Value.Z);				// z position of point
+                            bfs.Write(key.FrameNum);				// frame number of key
+                            bfs.Write(key.EaseInValue);			// ease in percentage
+                            bfs.Write(key.EaseOutValue);		// ease out percentage
                             bfs.Write((byte)key.InterpolationTypeIn);	// interpolation type in
                             bfs.Write((byte)key.InterpolationTypeOut);	// interpolation type out
                             bfs.Write((byte)key.Options);				// key options
                             bfs.Write((byte)(key.IsSelected ? 1 : 0));	// selected key
-                            bfs.Write((double)key.BezierControlIn.X);	// bezier control point in x
-                            bfs.Write((double)key.BezierControlIn.Y);	// bezier control point in y
-                            bfs.Write((double)key.BezierControlIn.Z);	// bezier control point in z
-                            bfs.Write((double)key.BezierControlOut.X);	// bezier control point out x
-                            bfs.Write((double)key.BezierControlOut.Y);	// bezier control point out y
-                            bfs.Write((double)key.BezierControlOut.Z);	// bezier control point out z
+                            bfs.Write(key.BezierControlIn.X);	// bezier control point in x
+                            bfs.Write(key.BezierControlIn.Y);	// bezier control point in y
+                            bfs.Write(key.BezierControlIn.Z);	// bezier control point in z
+                            bfs.Write(key.BezierControlOut.X);	// bezier control point out x
+                            bfs.Write(key.BezierControlOut.Y);	// bezier control point out y
+                            bfs.Write(key.BezierControlOut.Z);	// bezier control point out z
                             // scratch space pointer - don't save
                             for (int n = 0; n < 8; n++)
                                 bfs.Write((byte)0);
@@ -315,10 +315,10 @@ namespace LFSRecord2.Model.ProjectStorage
                         // write key frames
                         foreach (CustomDoubleKeyFrame key in p.KeyFrames)
                         {
-                            bfs.Write((double)key.Value);				// value
-                            bfs.Write((int)key.FrameNum);				// frame number of key
-                            bfs.Write((double)key.EaseInValue);			// ease in percentage
-                            bfs.Write((double)key.EaseOutValue);		// ease out percentage
+                            bfs.Write(key.Value);				// value
+                            bfs.Write(key.FrameNum);				// frame number of key
+                            bfs.Write(key.EaseInValue);			// ease in percentage
+                            bfs.Write(key.EaseOutValue);		// ease out percentage
                             bfs.Write((byte)key.InterpolationTypeIn);	// interpolation type in
                             bfs.Write((byte)key.InterpolationTypeOut);	// interpolation type out
                             bfs.Write((byte)key.Options);				// key options
@@ -336,7 +336,7 @@ namespace LFSRecord2.Model.ProjectStorage
                         foreach (CustomStringKeyFrame key in p.KeyFrames)
                         {
                             bfs.Write(FileHelper.StringToByteArray(key.Value.PadRight(64, '\0')));
-                            bfs.Write((int)key.FrameNum);				// frame number of key
+                            bfs.Write(key.FrameNum);				// frame number of key
                             bfs.Write((byte)key.Options);				// key options		
                             bfs.Write((byte)(key.IsSelected ? 1 : 0));	// selected key
                             // scratch space pointer - don't save
@@ -359,7 +359,7 @@ namespace LFSRecord2.Model.ProjectStorage
                             bfs.Write(FileHelper.StringToByteArray(key.Value.ReplayFilePath.PadRight(256, '\0')));
                             bfs.Write(FileHelper.StringToByteArray(key.Value.PlayerName.PadRight(24, '\0')));
                             bfs.Write(key.Value.PlayerIndex);
-                            bfs.Write((int)key.FrameNum);				// frame number of key
+                            bfs.Write(key.FrameNum);				// frame number of key
                             bfs.Write((byte)key.Options);				// key options		
                             bfs.Write((byte)(key.IsSelected ? 1 : 0));	// selected key
                             // scratch space pointer - don't save
@@ -385,16 +385,16 @@ namespace LFSRecord2.Model.ProjectStorage
                 bfs.Write(flag);
                 bfs.Write((byte)audioLayer.Properties.Count);    // total number of properties for this layerType
                 bfs.Write((byte)0);     // numContinuityScenes
-                bfs.Write((Int32)audioLayer.AudioRegions.Count);
+                bfs.Write(audioLayer.AudioRegions.Count);
                 bfs.Write((uint)0);     // reserved
                 bfs.Write((uint)0);     // reserved
                 bfs.Write((uint)0);     // reserved
                 foreach (AudioRegion reg in audioLayer.AudioRegions)
                 {
                     bfs.Write(FileHelper.StringToByteArray(reg.AudioFilePath.PadRight(256, '\0')));
-                    bfs.Write((double)reg.TimeOffset);
-                    bfs.Write((double)reg.StartTime);
-                    bfs.Write((double)reg.EndTime);
+                    bfs.Write(reg.TimeOffset);
+                    bfs.Write(reg.StartTime);
+                    bfs.Write(reg.EndTime);
                     bfs.Write((byte)0);     // currently unused
                     bfs.Write((byte)(reg.IsSelected ? 1 : 0));
                     bfs.Write((byte)0);     // currently unused
