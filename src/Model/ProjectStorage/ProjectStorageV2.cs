@@ -298,7 +298,7 @@ namespace LFSRecord2.Model.ProjectStorage
 					int propflags;
 					int propkfcount;
 
-					proptype = (byte)bfs.ReadByte();
+					proptype = bfs.ReadByte();
 					propflags = bfs.ReadByte();
 					propkfcount = bfs.ReadUInt16();
 					cProp.HasSelectedKeyFrames = propkfcount > 0;
