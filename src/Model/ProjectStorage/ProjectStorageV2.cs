@@ -59,57 +59,57 @@ namespace LFSRecord2.Model.ProjectStorage
 				bfs.Write('\0');
 
 			//Write structure, by layers
-			foreach (CompLayerBase b in project.Layers)
+			foreach (CompLayerBase layer in project.Layers)
 			{
 				//Name
-				bfs.Write(FileHelper.StringToByteArray(b.LayerName.PadRight(24, '\0').Substring(0, 24)));
+				bfs.Write(FileHelper.StringToByteArray(layer.LayerName.PadRight(24, '\0').Substring(0, 24)));
 
-				bfs.Write((byte)b.LayerType);
+				bfs.Write((byte)layer.LayerType);
 				bytevalue = 0;
-				if (b.IsCollapsed) bytevalue++;
-				if (b.IsSelected) bytevalue += (byte)2;
-				if (b.LayerType == CompLayerTypes.LookCamera)
+				if (layer.IsCollapsed) bytevalue++;
+				if (layer.IsSelected) bytevalue += (byte)2;
+				if (layer.LayerType == CompLayerTypes.LookCamera)
 				{
-					if (((CompLayerLookCamera)b).IsActiveCamera) bytevalue += (byte)4;
+					if (((CompLayerLookCamera)layer).IsActiveCamera) bytevalue += (byte)4;
 				}
-				else if (b.LayerType == CompLayerTypes.FreeCamera)
+				else if (layer.LayerType == CompLayerTypes.FreeCamera)
 				{
-					if (((CompLayerFreeCamera)b).IsActiveCamera) bytevalue += (byte)4;
+					if (((CompLayerFreeCamera)layer).IsActiveCamera) bytevalue += (byte)4;
 				}
 				bfs.Write(bytevalue);
-				bfs.Write((byte)b.Properties.Count);
-				bfs.Write((byte)((b.HasParentLayer) ? b.ParentLayer.LayerIndex + 1 : 0));
+				bfs.Write((byte)layer.Properties.Count);
+				bfs.Write((byte)((layer.HasParentLayer) ? layer.ParentLayer.LayerIndex + 1 : 0));
 
 				bfs.Write((UInt32)0);
 				bfs.Write((UInt32)0);
 				bfs.Write((UInt32)0);
 				bfs.Write((UInt32)0);
 
-				foreach (CompLayerPropertyBase h in b.Properties)
+				foreach (CompLayerPropertyBase prop in layer.Properties)
 				{
-					bfs.Write((byte)h.PropertyValueType);
+					bfs.Write((byte)prop.PropertyValueType);
 
 					bytevalue = 0;
-					if (h.IsSelected) bytevalue++;
-					if (h.IsAnimated) bytevalue += (byte)2;
-					if (h.ValueLock) bytevalue += (byte)4;
-					if (h.BoundPropertyIgnoreParent) bytevalue += (byte)128;
+					if (prop.IsSelected) bytevalue++;
+					if (prop.IsAnimated) bytevalue += (byte)2;
+					if (prop.ValueLock) bytevalue += (byte)4;
+					if (prop.BoundPropertyIgnoreParent) bytevalue += (byte)128;
 					bfs.Write(bytevalue);
 
-					bfs.Write((UInt16)h.KeyFrames.Count);
+					bfs.Write((UInt16)prop.KeyFrames.Count);
 
-					bfs.Write(h.BindingPropertyIndex.LayerIndex);
-					bfs.Write(h.BindingPropertyIndex.PropertyIndex);
+					bfs.Write(prop.BindingPropertyIndex.LayerIndex);
+					bfs.Write(prop.BindingPropertyIndex.PropertyIndex);
 
 					bfs.Write('\0');
 
-					if (h.PropertyValueType == LayerPropertyValueTypes.Point3D)
+					if (prop.PropertyValueType == LayerPropertyValueTypes.Point3D)
 					{
-						bfs.Write(((CompLayerPropertyPoint3D)h).CurrentXValue);
-						bfs.Write(((CompLayerPropertyPoint3D)h).CurrentYValue);
-						bfs.Write(((CompLayerPropertyPoint3D)h).CurrentZValue);
+						bfs.Write(((CompLayerPropertyPoint3D)prop).CurrentXValue);
+						bfs.Write(((CompLayerPropertyPoint3D)prop).CurrentYValue);
+						bfs.Write(((CompLayerPropertyPoint3D)prop).CurrentZValue);
 
-						foreach (CustomPoint3DKeyFrame j in h.KeyFrames)
+						foreach (CustomPoint3DKeyFrame j in prop.KeyFrames)
 						{
 							bfs.Write(j.Value.X);
 							bfs.Write(j.Value.Y);
@@ -139,11 +139,11 @@ namespace LFSRecord2.Model.ProjectStorage
 							bfs.Write((byte)0);
 						}
 					}
-					else if (h.PropertyValueType == LayerPropertyValueTypes.Double)
+					else if (prop.PropertyValueType == LayerPropertyValueTypes.Double)
 					{
-						bfs.Write(((CompLayerPropertyDouble)h).CurrentValue);
+						bfs.Write(((CompLayerPropertyDouble)prop).CurrentValue);
 
-						foreach (CustomDoubleKeyFrame k in h.KeyFrames)
+						foreach (CustomDoubleKeyFrame k in prop.KeyFrames)
 						{
 							bfs.Write(k.Value);
 							bfs.Write(k.FrameNum);
@@ -164,11 +164,11 @@ namespace LFSRecord2.Model.ProjectStorage
 							bfs.Write((byte)0);
 						}
 					}
-					else if (h.PropertyValueType == LayerPropertyValueTypes.String)
+					else if (prop.PropertyValueType == LayerPropertyValueTypes.String)
 					{
-						bfs.Write(FileHelper.StringToByteArray(((CompLayerPropertyString)h).CurrentValue.PadRight(64, '\0').Substring(0, 64)));
+						bfs.Write(FileHelper.StringToByteArray(((CompLayerPropertyString)prop).CurrentValue.PadRight(64, '\0').Substring(0, 64)));
 
-						foreach (CustomStringKeyFrame l in h.KeyFrames)
+						foreach (CustomStringKeyFrame l in prop.KeyFrames)
 						{
 							bfs.Write(FileHelper.StringToByteArray(l.Value.PadRight(64, '\0').Substring(0, 64)));
 
