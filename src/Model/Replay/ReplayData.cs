@@ -330,7 +330,7 @@ namespace LFSRecord2.Model.Replay
                 throw new ReplayDataLoadException( "Error loading replay data :\n\nImpossible number of players detected." );
             }
 
-            for ( int zI = 0; zI < playerCount; zI++ )
+            for ( int playerIndex = 0; playerIndex < playerCount; playerIndex++ )
             {
                 // Player id and name
                 ReplayPlayerData player = new ReplayPlayerData( bfs.ReadInt32(), FileHelper.ByteArrayToUtf8( bfs.ReadBytes( 24 ) ) );
@@ -338,7 +338,7 @@ namespace LFSRecord2.Model.Replay
                 // Number of datanodes contained in this player
                 int nodeCount = bfs.ReadInt32();
 
-                for ( int node_count = 0; node_count < nodeCount; node_count++ )
+                for ( int nodeIndex = 0; nodeIndex < nodeCount; nodeIndex++ )
                 {
                     ReplayDataNode node = new ReplayDataNode();
 
