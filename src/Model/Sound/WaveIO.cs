@@ -158,13 +158,13 @@ namespace LFSRecord2.Model.Sound
         {
             List< string > sampleRates = new List< string >();
 
-            for ( int zI = 0; zI < 20; zI++ )
+            for ( int bit = 0; bit < 20; bit++ )
             {
-                uint compareToValue = (uint)Math.Pow( 2, zI );
+                uint compareToValue = (uint)Math.Pow( 2, bit );
 
                 if ( ( dwFormats & compareToValue ) > 0 )
                 {
-                    switch ( zI )
+                    switch ( bit )
                     {
                         case 3:
                             sampleRates.Add( "11025" );
