@@ -38,7 +38,7 @@ namespace LFSRecord2.Misc
             return new string(input);
         }
 
-        public static string CharArrayToString(byte[] input, bool filterAllBinary)
+        public static string ByteArrayToString(byte[] input, bool filterAllBinary)
         {
             char[] output = new char[input.Length];
 
@@ -62,7 +62,7 @@ namespace LFSRecord2.Misc
 
         public static string ByteArrayToString(byte[] input)
         {
-            return CharArrayToString(input, false);
+            return ByteArrayToString(input, false);
         }
 
         public static string ByteArrayToUtf8(byte[] input)
