@@ -77,8 +77,7 @@ namespace LFSRecord2.Misc
                 length++;
             }
 
-            System.Text.Encoding enc = new System.Text.UTF8Encoding();
-            return enc.GetString(input, 0, length);
+            return new System.Text.UTF8Encoding().GetString(input, 0, length);
         }
     }
     
