@@ -5,7 +5,7 @@ namespace LFSRecord2.Structures
         public int FrameThinning { get; set; }
 
         /// <summary>
-        /// Close RenderData Replay Layer
+        /// Close the Replay Data layer
         /// </summary>
         public bool CloseRDLayer { get; set; }
 
