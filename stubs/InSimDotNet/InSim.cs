@@ -1,5 +1,5 @@
-// A small replacement for the InSimDotNet library, written for LFSRecord2 from its calls (not from
-// the library's source): one InSim connection to Live for Speed over TCP. A receive thread splits the
+// A small replacement for the InSimDotNet library, written for LFSRecord2 from its calls:
+// one InSim connection to Live for Speed over TCP. A receive thread splits the
 // stream into packets by their size byte, decodes the packets LFSRecord2 reads, raises PacketReceived,
 // calls the handlers bound to the packet's type and answers LFS's keep-alive. Events and handlers run
 // on that thread, not the UI thread: callers marshal themselves.
