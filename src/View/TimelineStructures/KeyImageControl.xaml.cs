@@ -433,19 +433,19 @@ namespace LFSRecord2.View.TimelineStructures
             {
                 case KeyFramePropertyTypes.NoEase:
                     {
-                        keyFrame.EaseInValue = 0.3333333333333333;
-                        keyFrame.EaseOutValue = 0.3333333333333333;
+                        keyFrame.EaseInValue = CustomDoubleEase.NoEase;
+                        keyFrame.EaseOutValue = CustomDoubleEase.NoEase;
                     }
                     break;
                 case KeyFramePropertyTypes.EaseIn:
                     {
                         keyFrame.EaseInValue = 0d;
-                        keyFrame.EaseOutValue = 0.3333333333333333;
+                        keyFrame.EaseOutValue = CustomDoubleEase.NoEase;
                     }
                     break;
                 case KeyFramePropertyTypes.EaseOut:
                     {
-                        keyFrame.EaseInValue = 0.3333333333333333;
+                        keyFrame.EaseInValue = CustomDoubleEase.NoEase;
                         keyFrame.EaseOutValue = 0d;
                     }
                     break;
