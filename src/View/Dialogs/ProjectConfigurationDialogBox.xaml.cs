@@ -106,7 +106,7 @@ namespace LFSRecord2.View.Dialogs
 			if (_availableResolutions.Contains(sr))
 				return;
 
-			bool insertedAlready = false;
+			bool sameWidthFound = false;
 
 			for (int i = 0; i < _availableResolutions.Count; i++)
 			{
@@ -119,11 +119,11 @@ namespace LFSRecord2.View.Dialogs
 				else if (sr.X == _availableResolutions[i].X)
 				{
 					// this flag indicates we have found a _availableResolutions item with width = sr.x, this will affect the 'else-if' statement just below
-					insertedAlready = true;
+					sameWidthFound = true;
 				}
 
 				// If this flag is true, we are now comparing against resolutions of the same width, so then sort by the height
-				if (insertedAlready)
+				if (sameWidthFound)
 				{
 					if (sr.Y < _availableResolutions[i].Y)
 					{
