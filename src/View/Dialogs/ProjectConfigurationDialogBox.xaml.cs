@@ -42,10 +42,10 @@ namespace LFSRecord2.View.Dialogs
 				if ((devInfo.Devices[i].StateFlags & DevicesInfo.DisplayDeviceStateFlags.PrimaryDevice) != 0)
 				{
 					Collection<DeviceMode> modes = DevicesInfo.EnumModes(i);
-					for (int num = 0; num < modes.Count; num++)
+					for (int j = 0; j < modes.Count; j++)
 					{
-						if (modes[num].DMBitsPerPel == 32)
-							insertScreenResolution(new Point(modes[num].DMScreenWidth, modes[num].DMScreenHeight));
+						if (modes[j].DMBitsPerPel == 32)
+							insertScreenResolution(new Point(modes[j].DMScreenWidth, modes[j].DMScreenHeight));
 					}
 
 					break;
