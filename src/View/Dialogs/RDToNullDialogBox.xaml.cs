@@ -16,9 +16,9 @@ namespace LFSRecord2.View.Dialogs
 
 		private void OKButton_Click(object sender, RoutedEventArgs e)
 		{		
-			int temp = 0;
+			int frameThinning = 0;
 			
-			if (!Int32.TryParse(this.FrameThinningValue.Text, out temp) || temp < 0)
+			if (!Int32.TryParse(this.FrameThinningValue.Text, out frameThinning) || frameThinning < 0)
 			{
 				Keyboard.Focus(this.FrameThinningValue);
 			}
