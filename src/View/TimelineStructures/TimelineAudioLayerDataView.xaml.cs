@@ -154,7 +154,7 @@ namespace LFSRecord2.View.TimelineStructures
 
         private System.Windows.Point _startPoint;
         private double _origLeftMargin;
-        private double _objectHasMoved = 0;
+        private double _framesMoved = 0;
         private AudioRegionControl _dragControl;
 
         private void AudioRegionControl_MouseLeftButtonDown( object sender, MouseButtonEventArgs e )
@@ -162,7 +162,7 @@ namespace LFSRecord2.View.TimelineStructures
             // Prevent this event from buttling up to other controls
             e.Handled = true;
 
-            _objectHasMoved = 0;
+            _framesMoved = 0;
             _startPoint     = e.GetPosition( RegionCanvas );
             _dragControl    = (AudioRegionControl)sender;
 
@@ -204,16 +204,16 @@ namespace LFSRecord2.View.TimelineStructures
             Application.Current.MainWindow.MouseUp   -= AudioRegionControl_MouseLeftButtonUp;
             Application.Current.MainWindow.MouseMove -= AudioRegionControl_MouseMove;
 
-            if ( _objectHasMoved != 0 )
+            if ( _framesMoved != 0 )
             {
                 // Delete keyframes hidden behind the selected ones
                 LfsRecordController.project.DeleteOverlappingKeyFrames();
 
                 // Submit UserAction to move selected keyframes (actual keyframe positions are already set with CreateMoveUserAction())
-                LfsRecordController.project.SubmitUserActionMoveSelectedKeyFrames( (int)_objectHasMoved );
+                LfsRecordController.project.SubmitUserActionMoveSelectedKeyFrames( (int)_framesMoved );
 
                 // Submit UserAction for audio region movement
-                LfsRecordController.project.SubmitUserActionMoveSelectedAudioRegions( _objectHasMoved / LfsRecordController.project.FPS  );
+                LfsRecordController.project.SubmitUserActionMoveSelectedAudioRegions( _framesMoved / LfsRecordController.project.FPS  );
 
                 // Create undo level
                 LfsRecordController.CreateUndoLevel();
@@ -250,7 +250,7 @@ namespace LFSRecord2.View.TimelineStructures
                 }
             }
 
-            _objectHasMoved += newMargin;
+            _framesMoved += newMargin;
 
             LfsRecordController.project.MoveSelectedAudioRegions( newMargin / LfsRecordController.project.FPS );
             LfsRecordController.project.MoveSelectedKeyFrames( (int)newMargin );
