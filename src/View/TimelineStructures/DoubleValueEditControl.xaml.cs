@@ -308,21 +308,21 @@ namespace LFSRecord2.View.TimelineStructures
 
                     HideInputBox(false);
 
-                    DoubleValueEditControl thisCtrl = null;
+                    DoubleValueEditControl siblingCtrl = null;
                     int firstIndex = -1;
                     bool getNext = false;
                     for (int i = 0; i < parentPanel.Children.Count; i++)
                     {
                         if (parentPanel.Children[i].GetType() == typeof(DoubleValueEditControl))
                         {
-                            thisCtrl = (DoubleValueEditControl)parentPanel.Children[i];
+                            siblingCtrl = (DoubleValueEditControl)parentPanel.Children[i];
                             if (firstIndex < 0) firstIndex = i;
                             if (getNext)
                             {
-                                thisCtrl.ShowInputBox();
+                                siblingCtrl.ShowInputBox();
                                 return;
                             }
-                            if (thisCtrl == this) getNext = true;
+                            if (siblingCtrl == this) getNext = true;
                         }
                     }
                     
