@@ -57,7 +57,7 @@ namespace LFSRecord2.View.TimelineStructures {
 
         private void ShowContextMenu() {
             CompLayerPropertyBase LayerProp = (CompLayerPropertyBase)this.DataContext;
-            MenuItem ToolStripMenu, LayerToolStripMenu;
+            MenuItem ToolStripMenu, PropertyToolStripMenu;
             ContextMenu myContextMenu = new ContextMenu();
             for (int i = 0; i < NumLayers; i++) {
                 ToolStripMenu = new MenuItem();
@@ -67,22 +67,22 @@ namespace LFSRecord2.View.TimelineStructures {
                 }
 
                 for (int j = 0; j < LayersInfo[i].NumProperties; j++) {
-                    LayerToolStripMenu = new MenuItem();
-                    LayerToolStripMenu.Header = LayersInfo[i].Properties[j].PropertyName;
+                    PropertyToolStripMenu = new MenuItem();
+                    PropertyToolStripMenu.Header = LayersInfo[i].Properties[j].PropertyName;
                     // not the property itself, nor one whose binding leads back to it (the values would go round forever)
                     CompLayerPropertyBase BoundProp = LfsRecordController.project.Layers[i].Properties[j];
                     while (BoundProp != null && BoundProp != LayerProp) BoundProp = BoundProp.BoundProperty;
                     if (BoundProp == LayerProp || LayersInfo[i].Properties[j].PropertyType != LayerProp.PropertyValueType) {
-                        LayerToolStripMenu.IsEnabled = false;
+                        PropertyToolStripMenu.IsEnabled = false;
                     }
                     else {
                         if (LayerProp.BindingPropertyIndex.LayerIndex == i && LayerProp.BindingPropertyIndex.PropertyIndex == j) {
-                            LayerToolStripMenu.IsChecked = true;
+                            PropertyToolStripMenu.IsChecked = true;
                         }
-                        LayerToolStripMenu.Command = ValueBinding_ClickedCommand;
-                        LayerToolStripMenu.CommandParameter = new LayerPropIndex { LayerIndex = (short)i, PropertyIndex = (sbyte)j };
+                        PropertyToolStripMenu.Command = ValueBinding_ClickedCommand;
+                        PropertyToolStripMenu.CommandParameter = new LayerPropIndex { LayerIndex = (short)i, PropertyIndex = (sbyte)j };
                     }
-                    ToolStripMenu.Items.Add(LayerToolStripMenu);
+                    ToolStripMenu.Items.Add(PropertyToolStripMenu);
                 }
                 myContextMenu.Items.Add(ToolStripMenu);
             }
