@@ -545,7 +545,7 @@ namespace LFSRecord2.View.Dialogs
                                            ProgressBorder.Child = ProgressIndicator;
                                        }
 
-                                       ProgressIndicator.Width = complete * (double)ProgressBorder.ActualWidth;
+                                       ProgressIndicator.Width = complete * ProgressBorder.ActualWidth;
 
                                    }));
         }
