@@ -366,7 +366,6 @@ namespace LFSRecord2.View.ViewportStructures
 		{
 			e.Handled = true;
 			IsHitTestVisible = true;
-			_ = (CustomPoint3DKeyFrame)DataContext;
 
 			Application.Current.MainWindow.ReleaseMouseCapture();
 			Application.Current.MainWindow.MouseMove -= KeyFrame_MouseMove;
@@ -814,7 +813,7 @@ namespace LFSRecord2.View.ViewportStructures
 
 						LfsRecordController.RecordUserAction(ua);
 
-						((CustomPoint3DKeyFrame)key).Value = new Point3D(editValues.xValue, editValues.yValue, editValues.zValue);
+						thisKey.Value = new Point3D(editValues.xValue, editValues.yValue, editValues.zValue);
 						LfsRecordController.CreateUndoLevel();
 					}
 
