@@ -874,15 +874,15 @@ namespace LFSRecord2.View.ViewportStructures
 			switch (type)
 			{
 				case KeyFramePropertyTypes.NoEase:
-					key.EaseInValue = 1.0 / 3;
-					key.EaseOutValue = 1.0 / 3;
+					key.EaseInValue = CustomDoubleEase.NoEase;
+					key.EaseOutValue = CustomDoubleEase.NoEase;
 					break;
 				case KeyFramePropertyTypes.EaseIn:
 					key.EaseInValue = 0;
-					key.EaseOutValue = 1.0 / 3;
+					key.EaseOutValue = CustomDoubleEase.NoEase;
 					break;
 				case KeyFramePropertyTypes.EaseOut:
-					key.EaseInValue = 1.0 / 3;
+					key.EaseInValue = CustomDoubleEase.NoEase;
 					key.EaseOutValue = 0;
 					break;
 				case KeyFramePropertyTypes.EaseInOut:
