@@ -82,7 +82,7 @@ namespace LFSRecord2.View.ViewportStructures
             }
             set
             {
-                this.SetValue(DoneUpdatingCurrentValuesProperty, (bool)value);
+                this.SetValue(DoneUpdatingCurrentValuesProperty, value);
             }
         }
         public Collection<Point3DFrameCacheObject> PositionPointCache
@@ -93,7 +93,7 @@ namespace LFSRecord2.View.ViewportStructures
             }
             set
             {
-                this.SetValue(PositionPointCacheProperty, (Collection<Point3DFrameCacheObject>)value);
+                this.SetValue(PositionPointCacheProperty, value);
             }
         }
         public bool IsLayerSelected
@@ -104,7 +104,7 @@ namespace LFSRecord2.View.ViewportStructures
             }
             set
             {
-                this.SetValue(IsLayerSelectedProperty, (bool)value);
+                this.SetValue(IsLayerSelectedProperty, value);
             }
         }
         public double       Scale = 1;
@@ -468,7 +468,7 @@ namespace LFSRecord2.View.ViewportStructures
                 redraw();
             }
 
-            if (((CompLayerFreeCamera)this.DataContext).IsActiveCamera)
+            if (layer.IsActiveCamera)
             {
                 ServicesFactory.EventService.GetEvent<CompLayerPropertyChangedEvent>().Publish(new CompLayerPropertyChangedEventArgs() { Sender = this, PropertyType = "Value", UpdateCurrentValues = false });
             }
