@@ -382,9 +382,9 @@ namespace LFSRecord2.View.ViewportStructures
             e.Handled = true;
             CompLayerLookCamera layer = (CompLayerLookCamera)DataContext;
             if (((ViewportObjectCrosshair)sender).ID == "POI")
-                _propDrag = (CompLayerPropertyPoint3D)((CompLayerLookCamera)layer).Properties[1];
+                _propDrag = (CompLayerPropertyPoint3D)layer.Properties[1];
             else
-                _propDrag = (CompLayerPropertyPoint3D)((CompLayerLookCamera)layer).Properties[0];
+                _propDrag = (CompLayerPropertyPoint3D)layer.Properties[0];
 
             if (_propDrag.HasBoundProperty)
                 return;
@@ -499,9 +499,9 @@ namespace LFSRecord2.View.ViewportStructures
             CompLayerLookCamera layer = (CompLayerLookCamera)DataContext;
 
             Matrix3D matrix = Matrix3D.Multiply(layer.GetParentedTransformMatrixAtFrame(LfsRecordController.FrameIndex, false), LfsRecordController.ViewTransformMatrix);
-            matrix.OffsetX = 0ul;
-            matrix.OffsetY = 0ul;
-            matrix.OffsetZ = 0ul;
+            matrix.OffsetX = 0d;
+            matrix.OffsetY = 0d;
+            matrix.OffsetZ = 0d;
             matrix.Invert();
             diff = matrix.Transform(diff);
 
@@ -579,7 +579,7 @@ namespace LFSRecord2.View.ViewportStructures
                 layer.SetCurrentTransformMatrix();
                 redraw();
             }
-            if(((CompLayerLookCamera)DataContext).IsActiveCamera)
+            if(layer.IsActiveCamera)
             {
                 ServicesFactory.EventService.GetEvent<CompLayerPropertyChangedEvent>().Publish(new CompLayerPropertyChangedEventArgs() { Sender = this, PropertyType = "Value", UpdateCurrentValues = false });
             }
