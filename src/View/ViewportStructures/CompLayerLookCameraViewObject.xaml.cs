@@ -247,13 +247,11 @@ namespace LFSRecord2.View.ViewportStructures
             }
 
             //connecting lines with ellipse for point of interest
-            var center = mesh.CenterPoint;
-            line = new LineGeometry(new Point(center.X, mesh.CenterPoint.Y), new Point(mesh.LookAtPoint.X, mesh.LookAtPoint.Y));
+            line = new LineGeometry(new Point(mesh.CenterPoint.X, mesh.CenterPoint.Y), new Point(mesh.LookAtPoint.X, mesh.LookAtPoint.Y));
             line.Freeze();
             meshGroup.Children.Add(line);
 
-            var lookatPoint = mesh.LookAtPoint;
-            var lookatEllipse = new EllipseGeometry(new Point(lookatPoint.X, mesh.LookAtPoint.Y), 1d / Scale, 1d / Scale);
+            var lookatEllipse = new EllipseGeometry(new Point(mesh.LookAtPoint.X, mesh.LookAtPoint.Y), 1d / Scale, 1d / Scale);
             lookatEllipse.Freeze();
             meshGroup.Children.Add(lookatEllipse);
 
