@@ -315,7 +315,7 @@ namespace LFSRecord2.View.ViewportStructures
             if (dataContext.IsSelected)
             {
                 StreamGeometry rectangleGeometry;
-                double scale = .75d / Scale;
+                double rectangleRadius = .75d / Scale;
                 StreamGeometryContext rectangleContext;
                 for (int i = 0; i < pointCache.Count; i++)
                 {
@@ -323,8 +323,8 @@ namespace LFSRecord2.View.ViewportStructures
 
                     rectangleGeometry = new StreamGeometry();
                     rectangleContext = rectangleGeometry.Open();
-                    rectangleContext.BeginFigure(new Point(point.X - scale, point.Y), false, false);
-                    rectangleContext.LineTo(new Point(point.X + scale, point.Y), true, false);
+                    rectangleContext.BeginFigure(new Point(point.X - rectangleRadius, point.Y), false, false);
+                    rectangleContext.LineTo(new Point(point.X + rectangleRadius, point.Y), true, false);
                     rectangleContext.Close();
                     rectangleGeometry.Freeze();
 
@@ -341,7 +341,7 @@ namespace LFSRecord2.View.ViewportStructures
                 drawing.Geometry = rectangleGroup;
                 drawing.Brush = Brushes.Beige;
                 
-                drawing.Pen = new System.Windows.Media.Pen(Brushes.White, scale * 2d);
+                drawing.Pen = new System.Windows.Media.Pen(Brushes.White, rectangleRadius * 2d);
                 drawing.Freeze();
 
                 targetImage.Source = new DrawingImage(drawing);
