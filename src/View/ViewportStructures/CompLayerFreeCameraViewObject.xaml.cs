@@ -135,7 +135,7 @@ namespace LFSRecord2.View.ViewportStructures
             this.SetBinding(IsLayerSelectedProperty, binding);
 
             binding = new Binding("Point3DFrameCache");
-            binding.Source = (CompLayerPropertyPoint3D)dataContext.Properties[0];
+            binding.Source = (CompLayerPropertyPoint3D)dataContext.Properties[(int)CompLayerFreeCamera.PropertyTypes.Position];
             this.SetBinding(PositionPointCacheProperty, binding);
 
             redraw();
@@ -149,7 +149,7 @@ namespace LFSRecord2.View.ViewportStructures
         private void KeyFramesControl_Loaded(object sender, RoutedEventArgs e)
         {
             CompLayerFreeCamera layer = (CompLayerFreeCamera)this.DataContext;
-            PositionKeyFramesControl.ItemsSource = layer.Properties[0].KeyFrames;
+            PositionKeyFramesControl.ItemsSource = layer.Properties[(int)CompLayerFreeCamera.PropertyTypes.Position].KeyFrames;
         }
 
         public void ViewportScaleChangedHandler(double scale)
@@ -179,7 +179,7 @@ namespace LFSRecord2.View.ViewportStructures
 
             // tell keyframes
             CompLayerFreeCamera layer = (CompLayerFreeCamera)this.DataContext;
-            for (int i = 0; i < layer.Properties[0].KeyFrames.Count; i++)
+            for (int i = 0; i < layer.Properties[(int)CompLayerFreeCamera.PropertyTypes.Position].KeyFrames.Count; i++)
             {
                 Collection<CompLayerKeyFrameDrawing> keyFrames = VisualHelper.FindVisualChildren<CompLayerKeyFrameDrawing>(PositionKeyFramesControl.ItemContainerGenerator.ContainerFromIndex(i));
                 foreach (CompLayerKeyFrameDrawing keyFrame in keyFrames)
@@ -192,7 +192,7 @@ namespace LFSRecord2.View.ViewportStructures
         private void updateKeyFrameDrawingScales()
         {
             CompLayerFreeCamera layer = (CompLayerFreeCamera)this.DataContext;
-            for (int i = 0; i < layer.Properties[0].KeyFrames.Count; i++)
+            for (int i = 0; i < layer.Properties[(int)CompLayerFreeCamera.PropertyTypes.Position].KeyFrames.Count; i++)
             {
                 Collection<CompLayerKeyFrameDrawing> keyFrames = VisualHelper.FindVisualChildren<CompLayerKeyFrameDrawing>(PositionKeyFramesControl.ItemContainerGenerator.ContainerFromIndex(i));
                 foreach (CompLayerKeyFrameDrawing keyFrame in keyFrames)
@@ -211,7 +211,7 @@ namespace LFSRecord2.View.ViewportStructures
                 return;
             }
 
-            for (int i = 0; i < layer.Properties[0].KeyFrames.Count; i++)
+            for (int i = 0; i < layer.Properties[(int)CompLayerFreeCamera.PropertyTypes.Position].KeyFrames.Count; i++)
             {
                 Collection<CompLayerKeyFrameDrawing> keyFrames = VisualHelper.FindVisualChildren<CompLayerKeyFrameDrawing>(PositionKeyFramesControl.ItemContainerGenerator.ContainerFromIndex(i));
                 foreach (CompLayerKeyFrameDrawing keyFrame in keyFrames)
@@ -330,7 +330,7 @@ namespace LFSRecord2.View.ViewportStructures
             e.Handled = true;
             CompLayerFreeCamera layer = (CompLayerFreeCamera)this.DataContext;
 
-            _propDrag = (CompLayerPropertyPoint3D)layer.Properties[0];
+            _propDrag = (CompLayerPropertyPoint3D)layer.Properties[(int)CompLayerFreeCamera.PropertyTypes.Position];
             if (_propDrag.HasBoundProperty)
             {
                 return;
@@ -477,7 +477,7 @@ namespace LFSRecord2.View.ViewportStructures
         {
             CompLayerFreeCamera layer = (CompLayerFreeCamera)this.DataContext;
 
-            _propDrag = (CompLayerPropertyPoint3D)layer.Properties[0];
+            _propDrag = (CompLayerPropertyPoint3D)layer.Properties[(int)CompLayerFreeCamera.PropertyTypes.Position];
             if (_propDrag.HasBoundProperty)
             {
                 return;
