@@ -114,10 +114,10 @@ namespace LFSRecord2.View.ViewportStructures
             transformBind = new Binding("IsSelected") { Source = dataContext };
             SetBinding(IsLayerSelectedProperty, transformBind);
 
-            transformBind = new Binding("Point3DFrameCache") { Source = (CompLayerPropertyPoint3D)dataContext.Properties[0] };
+            transformBind = new Binding("Point3DFrameCache") { Source = (CompLayerPropertyPoint3D)dataContext.Properties[(int)CompLayerLookCamera.PropertyTypes.Position] };
             SetBinding(PositionPointCacheProperty, transformBind);
 
-            transformBind = new Binding("Point3DFrameCache") { Source = (CompLayerPropertyPoint3D)dataContext.Properties[1] };
+            transformBind = new Binding("Point3DFrameCache") { Source = (CompLayerPropertyPoint3D)dataContext.Properties[(int)CompLayerLookCamera.PropertyTypes.LookAt] };
             SetBinding(POIPointCacheProperty, transformBind);
             redraw();
         }
@@ -130,13 +130,13 @@ namespace LFSRecord2.View.ViewportStructures
         {
             CompLayerLookCamera dataContext = (CompLayerLookCamera)DataContext;
             Binding transformBind;
-            transformBind = new Binding("KeyFrames") { Source = dataContext.Properties[0] };
+            transformBind = new Binding("KeyFrames") { Source = dataContext.Properties[(int)CompLayerLookCamera.PropertyTypes.Position] };
             PositionKeyFramesControl.SetBinding(ItemsControl.ItemsSourceProperty, transformBind);
         }
         private void POIKeyFramesControl_Loaded(object sender, RoutedEventArgs e)
         {
             CompLayerLookCamera dataContext = (CompLayerLookCamera)DataContext;
-            POIKeyFramesControl.ItemsSource = dataContext.Properties[1].KeyFrames;
+            POIKeyFramesControl.ItemsSource = dataContext.Properties[(int)CompLayerLookCamera.PropertyTypes.LookAt].KeyFrames;
         }
 
         public void ViewportScaleChangedHandler(double scale)
@@ -162,7 +162,7 @@ namespace LFSRecord2.View.ViewportStructures
 
             CompLayerLookCamera dataContext = (CompLayerLookCamera)DataContext;
             Collection<CompLayerKeyFrameDrawing> children;
-            for (int i = 0; i < dataContext.Properties[0].KeyFrames.Count; i++)
+            for (int i = 0; i < dataContext.Properties[(int)CompLayerLookCamera.PropertyTypes.Position].KeyFrames.Count; i++)
             {
                 children = VisualHelper.FindVisualChildren<CompLayerKeyFrameDrawing>(PositionKeyFramesControl.ItemContainerGenerator.ContainerFromIndex(i));
                 foreach (CompLayerKeyFrameDrawing drawing in children)
@@ -170,7 +170,7 @@ namespace LFSRecord2.View.ViewportStructures
                     drawing.ViewportViewChangedHandler(CurrentView);
                 }
             }
-            for (int i = 0; i < dataContext.Properties[1].KeyFrames.Count; i++)
+            for (int i = 0; i < dataContext.Properties[(int)CompLayerLookCamera.PropertyTypes.LookAt].KeyFrames.Count; i++)
             {
                 children = VisualHelper.FindVisualChildren<CompLayerKeyFrameDrawing>(POIKeyFramesControl.ItemContainerGenerator.ContainerFromIndex(i));
                 foreach (CompLayerKeyFrameDrawing drawing in children)
@@ -183,7 +183,7 @@ namespace LFSRecord2.View.ViewportStructures
         {
             CompLayerLookCamera dataContext = (CompLayerLookCamera)DataContext;
             Collection<CompLayerKeyFrameDrawing> children;
-            for (int i = 0; i < dataContext.Properties[0].KeyFrames.Count; i++)
+            for (int i = 0; i < dataContext.Properties[(int)CompLayerLookCamera.PropertyTypes.Position].KeyFrames.Count; i++)
             {
                 children = VisualHelper.FindVisualChildren<CompLayerKeyFrameDrawing>(PositionKeyFramesControl.ItemContainerGenerator.ContainerFromIndex(i));
                 foreach (CompLayerKeyFrameDrawing drawing in children)
@@ -191,7 +191,7 @@ namespace LFSRecord2.View.ViewportStructures
                     drawing.ViewportScaleChangedHandler(Scale);
                 }
             }
-            for (int i = 0; i < dataContext.Properties[1].KeyFrames.Count; i++)
+            for (int i = 0; i < dataContext.Properties[(int)CompLayerLookCamera.PropertyTypes.LookAt].KeyFrames.Count; i++)
             {
                 children = VisualHelper.FindVisualChildren<CompLayerKeyFrameDrawing>(POIKeyFramesControl.ItemContainerGenerator.ContainerFromIndex(i));
                 foreach (CompLayerKeyFrameDrawing drawing in children)
@@ -210,7 +210,7 @@ namespace LFSRecord2.View.ViewportStructures
                 return;
 
             Collection<CompLayerKeyFrameDrawing> children;
-            for (int i = 0; i < dataContext.Properties[0].KeyFrames.Count; i++)
+            for (int i = 0; i < dataContext.Properties[(int)CompLayerLookCamera.PropertyTypes.Position].KeyFrames.Count; i++)
             {
                 children = VisualHelper.FindVisualChildren<CompLayerKeyFrameDrawing>(PositionKeyFramesControl.ItemContainerGenerator.ContainerFromIndex(i));
                 foreach (CompLayerKeyFrameDrawing drawing in children)
@@ -218,7 +218,7 @@ namespace LFSRecord2.View.ViewportStructures
                     drawing.redraw();
                 }
             }
-            for (int i = 0; i < dataContext.Properties[1].KeyFrames.Count; i++)
+            for (int i = 0; i < dataContext.Properties[(int)CompLayerLookCamera.PropertyTypes.LookAt].KeyFrames.Count; i++)
             {
                 children = VisualHelper.FindVisualChildren<CompLayerKeyFrameDrawing>(POIKeyFramesControl.ItemContainerGenerator.ContainerFromIndex(i));
                 foreach (CompLayerKeyFrameDrawing drawing in children)
@@ -267,7 +267,7 @@ namespace LFSRecord2.View.ViewportStructures
             crosshairTransform.Children.Add(new TranslateTransform(mesh.CenterPoint.X, mesh.CenterPoint.Y));
             PositionCrossHair.RenderTransform = crosshairTransform;
             Matrix3D viewTransformMatrix;
-            if (dataContext.HasParentLayer && dataContext.Properties[1].HasBoundProperty && dataContext.Properties[1].BoundPropertyIgnoreParent)
+            if (dataContext.HasParentLayer && dataContext.Properties[(int)CompLayerLookCamera.PropertyTypes.LookAt].HasBoundProperty && dataContext.Properties[(int)CompLayerLookCamera.PropertyTypes.LookAt].BoundPropertyIgnoreParent)
             {
                 viewTransformMatrix = new Matrix3D();
             }
@@ -276,7 +276,7 @@ namespace LFSRecord2.View.ViewportStructures
                 viewTransformMatrix = dataContext.GetParentedTransformMatrixAtFrame(LfsRecordController.FrameIndex, false);
             }
             viewTransformMatrix = Matrix3D.Multiply(viewTransformMatrix, LfsRecordController.ViewTransformMatrix);
-            Point3D poiTransformed = viewTransformMatrix.Transform((Point3D)((CompLayerPropertyPoint3D)dataContext.Properties[1]).GetValueAtFrame(LfsRecordController.FrameIndex));
+            Point3D poiTransformed = viewTransformMatrix.Transform((Point3D)((CompLayerPropertyPoint3D)dataContext.Properties[(int)CompLayerLookCamera.PropertyTypes.LookAt]).GetValueAtFrame(LfsRecordController.FrameIndex));
 
             crosshairTransform = new TransformGroup();
             crosshairTransform.Children.Add(new ScaleTransform(1d / Scale, 1d / Scale));
@@ -380,9 +380,9 @@ namespace LFSRecord2.View.ViewportStructures
             e.Handled = true;
             CompLayerLookCamera layer = (CompLayerLookCamera)DataContext;
             if (((ViewportObjectCrosshair)sender).ID == "POI")
-                _propDrag = (CompLayerPropertyPoint3D)layer.Properties[1];
+                _propDrag = (CompLayerPropertyPoint3D)layer.Properties[(int)CompLayerLookCamera.PropertyTypes.LookAt];
             else
-                _propDrag = (CompLayerPropertyPoint3D)layer.Properties[0];
+                _propDrag = (CompLayerPropertyPoint3D)layer.Properties[(int)CompLayerLookCamera.PropertyTypes.Position];
 
             if (_propDrag.HasBoundProperty)
                 return;
@@ -453,7 +453,7 @@ namespace LFSRecord2.View.ViewportStructures
                 if (_propDrag.PropertyName == "Position" && _poiSecondaryMoved)
                 {
                     CompLayerLookCamera layer = (CompLayerLookCamera)DataContext;
-                    CompLayerPropertyPoint3D poiProp = (CompLayerPropertyPoint3D)layer.Properties[1];
+                    CompLayerPropertyPoint3D poiProp = (CompLayerPropertyPoint3D)layer.Properties[(int)CompLayerLookCamera.PropertyTypes.LookAt];
                     CustomPoint3DKeyFrame key = (CustomPoint3DKeyFrame)poiProp.GetKeyAtTime(LfsRecordController.FrameIndex);
                     if (key == null)
                     {
@@ -524,7 +524,7 @@ namespace LFSRecord2.View.ViewportStructures
 
                 if (_propDrag.PropertyName == "Position" && (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl)))
                 {
-                    CompLayerPropertyPoint3D poiProp = (CompLayerPropertyPoint3D)layer.Properties[1];
+                    CompLayerPropertyPoint3D poiProp = (CompLayerPropertyPoint3D)layer.Properties[(int)CompLayerLookCamera.PropertyTypes.LookAt];
                     CustomPoint3DKeyFrame poiKey = (CustomPoint3DKeyFrame)poiProp.GetKeyAtTime(LfsRecordController.FrameIndex);
                     if (poiKey == null && poiProp.IsAnimated)
                     {
@@ -562,7 +562,7 @@ namespace LFSRecord2.View.ViewportStructures
                 {
                     if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))
                     {
-                        CompLayerPropertyPoint3D poiProp = (CompLayerPropertyPoint3D)layer.Properties[1];
+                        CompLayerPropertyPoint3D poiProp = (CompLayerPropertyPoint3D)layer.Properties[(int)CompLayerLookCamera.PropertyTypes.LookAt];
                         poiProp.CurrentXValue -= diff.X / Scale;
                         poiProp.CurrentYValue -= diff.Y / Scale;
                         poiProp.CurrentZValue -= diff.Z / Scale;
@@ -587,9 +587,9 @@ namespace LFSRecord2.View.ViewportStructures
         {
             CompLayerLookCamera layer = (CompLayerLookCamera)DataContext;
             if (((ViewportObjectCrosshair)sender).ID == "POI")
-                _propDrag = (CompLayerPropertyPoint3D)layer.Properties[1];
+                _propDrag = (CompLayerPropertyPoint3D)layer.Properties[(int)CompLayerLookCamera.PropertyTypes.LookAt];
             else
-                _propDrag = (CompLayerPropertyPoint3D)layer.Properties[0];
+                _propDrag = (CompLayerPropertyPoint3D)layer.Properties[(int)CompLayerLookCamera.PropertyTypes.Position];
 
             if (_propDrag.HasBoundProperty)
                 return;
