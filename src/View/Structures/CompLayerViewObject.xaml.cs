@@ -29,7 +29,7 @@ namespace LFSRecord2.View.Structures
                     Children.Add(lc);
                     break;
                 case Model.CompLayerTypes.FreeCamera:
-                    var fc = new CompLayerFeeCameraViewObject();
+                    var fc = new CompLayerFreeCameraViewObject();
                     fc.DataContext = DataContext;
                     Children.Add(fc);
                     break;
