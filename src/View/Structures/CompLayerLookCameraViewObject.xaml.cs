@@ -58,8 +58,8 @@ namespace LFSRecord2.View.Structures
             var obj = (CompLayerLookCameraViewObject) d;
             var layer = (CompLayerLookCamera) obj.DataContext;
 
-            if (layer.UpdatedCurrentValues == 0 || obj.CurrentView == ViewportViews.Camera) return;
-            if (layer.HasParentLayer && layer.ParentLayer.UpdatedCurrentValues > 0)
+            if (layer.UpdatedCurrentValues == CompLayerPropertyUpdateTypes.None || obj.CurrentView == ViewportViews.Camera) return;
+            if (layer.HasParentLayer && layer.ParentLayer.UpdatedCurrentValues > CompLayerPropertyUpdateTypes.None)
                 obj.redrawKeyframes();
             obj.redraw();
         }
