@@ -159,7 +159,7 @@ namespace LFSRecord2.Model.Replay
               setReplay(_currentRInfoIndex, TimeSpan.FromSeconds(RInfo[_currentRInfoIndex].CurStepSeekTime));
 
               double totalRecordLength = RInfo[_currentRInfoIndex].RecordEndTime - RInfo[_currentRInfoIndex].RecordStartTime;
-              OnReplayRecordingProgress(new ReplayRecordingProgessEventArgs((RInfo[_currentRInfoIndex].CurStepSeekTime - RInfo[_currentRInfoIndex].RecordStartTime) / totalRecordLength));
+              OnReplayRecordingProgress(new ReplayRecordingProgressEventArgs((RInfo[_currentRInfoIndex].CurStepSeekTime - RInfo[_currentRInfoIndex].RecordStartTime) / totalRecordLength));
             }
             else
             {
@@ -357,7 +357,7 @@ namespace LFSRecord2.Model.Replay
             else
             {
               double totalRecordLength = RInfo[_currentRInfoIndex].RecordEndTime - RInfo[_currentRInfoIndex].RecordStartTime;
-              OnReplayRecordingProgress(new ReplayRecordingProgessEventArgs((RInfo[_currentRInfoIndex].CurRecordTime - RInfo[_currentRInfoIndex].RecordStartTime) / totalRecordLength));
+              OnReplayRecordingProgress(new ReplayRecordingProgressEventArgs((RInfo[_currentRInfoIndex].CurRecordTime - RInfo[_currentRInfoIndex].RecordStartTime) / totalRecordLength));
             }
           }
           break;
@@ -377,9 +377,9 @@ namespace LFSRecord2.Model.Replay
       }
     }
 
-    public event EventHandler<ReplayRecordingProgessEventArgs> ReplayRecordingProgress;
+    public event EventHandler<ReplayRecordingProgressEventArgs> ReplayRecordingProgress;
 
-    public virtual void OnReplayRecordingProgress(ReplayRecordingProgessEventArgs e)
+    public virtual void OnReplayRecordingProgress(ReplayRecordingProgressEventArgs e)
     {
       if (ReplayRecordingProgress != null)
       {

@@ -2,13 +2,13 @@ using System;
 
 namespace LFSRecord2.Model.Replay
 {
-	public class ReplayRecordingProgessEventArgs : EventArgs
+	public class ReplayRecordingProgressEventArgs : EventArgs
 	{
 		// Properties
 		public double Progress { get; private set; }
 
 		// Constructor
-		public ReplayRecordingProgessEventArgs(double progress) {
+		public ReplayRecordingProgressEventArgs(double progress) {
 			Progress = progress;
 		}
 	}

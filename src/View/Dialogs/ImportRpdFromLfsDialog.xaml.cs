@@ -45,7 +45,7 @@ namespace LFSRecord2.View.Dialogs
             importRpd.ReplayCheckCompleted += new ReplayCheckCompletedEventHandler(importRpd_ReplayCheckCompleted);
             importRpd.ReplayRecordingError += new ReplayRecordingErrorEventHandler(importRpd_ReplayRecordingError);
             importRpd.ReplayRecordingCompleted += new ReplayRecordingCompletedEventHandler(importRpd_ReplayRecordingCompleted);
-            importRpd.ReplayRecordingProgress += new EventHandler<ReplayRecordingProgessEventArgs>(importRpd_ReplayRecordingProgress);
+            importRpd.ReplayRecordingProgress += new EventHandler<ReplayRecordingProgressEventArgs>(importRpd_ReplayRecordingProgress);
             importRpd.CheckReplay();
         }
 
@@ -72,7 +72,7 @@ namespace LFSRecord2.View.Dialogs
                         }
                     ));
         }
-        void importRpd_ReplayRecordingProgress(object sender, ReplayRecordingProgessEventArgs e)
+        void importRpd_ReplayRecordingProgress(object sender, ReplayRecordingProgressEventArgs e)
         {
             if (CurrentPage != SetupPages.RecordingData)
                 return;
@@ -125,7 +125,7 @@ namespace LFSRecord2.View.Dialogs
             importRpd.ReplayCheckCompleted -= new ReplayCheckCompletedEventHandler(importRpd_ReplayCheckCompleted);
             importRpd.ReplayRecordingError -= new ReplayRecordingErrorEventHandler(importRpd_ReplayRecordingError);
             importRpd.ReplayRecordingCompleted -= new ReplayRecordingCompletedEventHandler(importRpd_ReplayRecordingCompleted);
-            importRpd.ReplayRecordingProgress -= new EventHandler<ReplayRecordingProgessEventArgs>(importRpd_ReplayRecordingProgress);
+            importRpd.ReplayRecordingProgress -= new EventHandler<ReplayRecordingProgressEventArgs>(importRpd_ReplayRecordingProgress);
             importRpd.Cancel();
         }
  
