@@ -147,12 +147,12 @@ namespace LFSRecord2.View
             control.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
             Binding valueBinding = new Binding(bindName);
             valueBinding.Mode = BindingMode.TwoWay;
-            valueBinding.Source = (CompLayerPropertyBase)layerProperty;
+            valueBinding.Source = layerProperty;
             control.SetBinding(DoubleValueEditControl.ValueProperty, valueBinding);
             //create a binding for has bound property
             Binding hasBoundBinding = new Binding("HasBoundProperty");
             hasBoundBinding.Mode = BindingMode.OneWay;
-            hasBoundBinding.Source = (CompLayerPropertyBase)layerProperty;
+            hasBoundBinding.Source = layerProperty;
             control.SetBinding(DoubleValueEditControl.HasBoundPropertyProperty, hasBoundBinding);
             control.PropertyChanged += handleValueChange;
             control.DoubleValueChanged += dec_DoubleValueChanged;
