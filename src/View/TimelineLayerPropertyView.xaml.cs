@@ -433,11 +433,11 @@ namespace LFSRecord2.View
                 //add a keyframe to service as base value
                 var keyFrame = layerProperty.KeyFrames[0];
 
-                UserActionAddKeyframe userAction2 = new UserActionAddKeyframe();
-                userAction2.LayerIndex = keyFrame.ParentLayer.LayerIndex;
-                userAction2.PropertyIndex = keyFrame.ParentProperty.PropertyIndex;
-                userAction2.KeyFrame = keyFrame.DataStructure();
-                LfsRecordController.RecordUserAction(userAction2);
+                UserActionAddKeyframe addKeyFrameUserAction = new UserActionAddKeyframe();
+                addKeyFrameUserAction.LayerIndex = keyFrame.ParentLayer.LayerIndex;
+                addKeyFrameUserAction.PropertyIndex = keyFrame.ParentProperty.PropertyIndex;
+                addKeyFrameUserAction.KeyFrame = keyFrame.DataStructure();
+                LfsRecordController.RecordUserAction(addKeyFrameUserAction);
             }
 
             LfsRecordController.CreateUndoLevel();
