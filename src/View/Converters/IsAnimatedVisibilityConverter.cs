@@ -10,8 +10,8 @@ namespace LFSRecord2.View.Converters
         public object Convert(object value, Type targetType,
                               object parameter, CultureInfo culture)
         {
-            bool selected = (bool)value;
-            return selected ? Visibility.Visible : Visibility.Hidden; 
+            bool isAnimated = (bool)value;
+            return isAnimated ? Visibility.Visible : Visibility.Hidden; 
         }
 
         public object ConvertBack(object value, Type targetType,
