@@ -169,10 +169,10 @@ namespace LFSRecord2.View.MediaStructures {
 			MediaBase mb = (MediaBase)this.DataContext;
 			DataObject data;
 			if (mb.MediaType == MediaTypes.Audio) {
-				data = new DataObject(DataFormats.Text.ToString(), "MediaAudio|" + mb.FilePath);
+				data = new DataObject(DataFormats.Text, "MediaAudio|" + mb.FilePath);
 			}
 			else if (mb.MediaType == MediaTypes.ReplayData) {
-				data = new DataObject(DataFormats.Text.ToString(), "MediaReplayData|" + mb.FilePath);
+				data = new DataObject(DataFormats.Text, "MediaReplayData|" + mb.FilePath);
 			}
 			else {
 				return;
