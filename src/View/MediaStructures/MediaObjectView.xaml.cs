@@ -37,8 +37,7 @@ namespace LFSRecord2.View.MediaStructures {
 			set { SetValue(FileStatusProperty, value); }
 		}
 		private static void OnFileStatusChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) {
-			MediaObjectView mo = (MediaObjectView)d;
-			mo.DrawMediaInfoGrid();
+			((MediaObjectView)d).DrawMediaInfoGrid();
 		}
 		#endregion
 
