@@ -517,12 +517,12 @@ namespace LFSRecord2.View
 					if (_origCam.Position != currentPos3D)
 					{
 						var key    = (CustomPoint3DKeyFrame)currentPos.GetKeyAtTime(LfsRecordController.FrameIndex);
-						var keyFrame = key != null ? key.KeyFrameIndex : -1;
+						var keyFrameIndex = key != null ? key.KeyFrameIndex : -1;
 
 						LfsRecordController.RecordUserAction(
 							new Model.UserActions.UserActionKeyFramePoint3DValueChanged
 							{
-								LayerIndex = tempLayer.LayerIndex, PropertyIndex = currentPos.PropertyIndex, KeyFrameIndex = keyFrame,
+								LayerIndex = tempLayer.LayerIndex, PropertyIndex = currentPos.PropertyIndex, KeyFrameIndex = keyFrameIndex,
 								ValueOffset = Point3D.Subtract(currentPos3D, _origCam.Position)
 							});
 					}
@@ -532,12 +532,12 @@ namespace LFSRecord2.View
 					if (_origCam.LookAt != currentLookAt3D)
 					{
 						var key    = (CustomPoint3DKeyFrame)currentLookAt.GetKeyAtTime(LfsRecordController.FrameIndex);
-						var keyFrame = key != null ? key.KeyFrameIndex : -1;
+						var keyFrameIndex = key != null ? key.KeyFrameIndex : -1;
 
 						LfsRecordController.RecordUserAction(
 							new Model.UserActions.UserActionKeyFramePoint3DValueChanged
 							{
-								LayerIndex = tempLayer.LayerIndex, PropertyIndex = currentLookAt.PropertyIndex, KeyFrameIndex = keyFrame,
+								LayerIndex = tempLayer.LayerIndex, PropertyIndex = currentLookAt.PropertyIndex, KeyFrameIndex = keyFrameIndex,
 								ValueOffset = Point3D.Subtract(currentLookAt3D, _origCam.LookAt)
 							});
 					}
@@ -556,12 +556,12 @@ namespace LFSRecord2.View
 					if (_origCam.Position != currentPos3D)
 					{
 						var key    = (CustomPoint3DKeyFrame)currentPos.GetKeyAtTime(LfsRecordController.FrameIndex);
-						var keyFrame = key != null ? key.KeyFrameIndex : -1;
+						var keyFrameIndex = key != null ? key.KeyFrameIndex : -1;
 
 						LfsRecordController.RecordUserAction(
 							new Model.UserActions.UserActionKeyFramePoint3DValueChanged
 							{
-								LayerIndex = tempLayer.LayerIndex, PropertyIndex = currentPos.PropertyIndex, KeyFrameIndex = keyFrame,
+								LayerIndex = tempLayer.LayerIndex, PropertyIndex = currentPos.PropertyIndex, KeyFrameIndex = keyFrameIndex,
 								ValueOffset = Point3D.Subtract(currentPos3D, _origCam.Position)
 							});
 					}
@@ -569,12 +569,12 @@ namespace LFSRecord2.View
 					if (_origCam.Heading != currentHeading.CurrentValue)
 					{
 						var key    = (CustomDoubleKeyFrame)currentHeading.GetKeyAtTime(LfsRecordController.FrameIndex);
-						var keyFrame = key != null ? key.KeyFrameIndex : -1;
+						var keyFrameIndex = key != null ? key.KeyFrameIndex : -1;
 
 						LfsRecordController.RecordUserAction(
 							new Model.UserActions.UserActionKeyFrameDoubleValueChanged
 							{
-								LayerIndex = tempLayer.LayerIndex, PropertyIndex = currentHeading.PropertyIndex, KeyFrameIndex = keyFrame,
+								LayerIndex = tempLayer.LayerIndex, PropertyIndex = currentHeading.PropertyIndex, KeyFrameIndex = keyFrameIndex,
 								ValueOffset = currentHeading.CurrentValue - _origCam.Heading
 							});
 					}
@@ -582,12 +582,12 @@ namespace LFSRecord2.View
 					if (_origCam.Pitch != currentPitch.CurrentValue)
 					{
 						var key    = (CustomDoubleKeyFrame)currentPitch.GetKeyAtTime(LfsRecordController.FrameIndex);
-						var keyFrame = key != null ? key.KeyFrameIndex : -1;
+						var keyFrameIndex = key != null ? key.KeyFrameIndex : -1;
 
 						LfsRecordController.RecordUserAction(
 							new Model.UserActions.UserActionKeyFrameDoubleValueChanged
 							{
-								LayerIndex = tempLayer.LayerIndex, PropertyIndex = currentPitch.PropertyIndex, KeyFrameIndex = keyFrame,
+								LayerIndex = tempLayer.LayerIndex, PropertyIndex = currentPitch.PropertyIndex, KeyFrameIndex = keyFrameIndex,
 								ValueOffset = currentPitch.CurrentValue - _origCam.Pitch
 							});
 					}
