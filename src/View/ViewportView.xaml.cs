@@ -135,12 +135,12 @@ namespace LFSRecord2.View
 
 			foreach (var tempLayer in ((ViewModel.ViewportViewModel)DataContext).AllLayers)
 			{
-				var tempObjId = new ThreeD.Layer3DObject(tempLayer);
-				_mvLayerObjects.Add(tempObjId);
+				var layer3DObject = new ThreeD.Layer3DObject(tempLayer);
+				_mvLayerObjects.Add(layer3DObject);
 
 				if ((tempLayer.LayerType == CompLayerTypes.Null) || (tempLayer.LayerType == CompLayerTypes.ReplayData))
 				{
-					vp3D.Children.Add(tempObjId.LayerModelView);
+					vp3D.Children.Add(layer3DObject.LayerModelView);
 				}
 			}
 
