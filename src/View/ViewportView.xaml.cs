@@ -779,11 +779,11 @@ namespace LFSRecord2.View
 		{
 			double newVsOld = (oldScale / MapScale);
 
-			double uv2      = clickOrigin.X - (clickOrigin.X * newVsOld);
-			double uv3      = clickOrigin.Y - (clickOrigin.Y * newVsOld);
+			double shiftX   = clickOrigin.X - (clickOrigin.X * newVsOld);
+			double shiftY   = clickOrigin.Y - (clickOrigin.Y * newVsOld);
 
-			MapCoord.X -= uv2 * MapScale;
-			MapCoord.Y -= uv3 * MapScale;
+			MapCoord.X -= shiftX * MapScale;
+			MapCoord.Y -= shiftY * MapScale;
 		}
 
 		private void apply2DTransform()
