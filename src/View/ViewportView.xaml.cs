@@ -413,11 +413,11 @@ namespace LFSRecord2.View
 			pattern1.EndPoint   = new Point(0.5, 1);
 			pattern1.GradientStops = pattern1_stops;
 
-			var pattern1_drawinggeoilg = new GeometryDrawing();
-			pattern1_drawinggeoilg.Geometry = new RectangleGeometry(new Rect(0.0, 0.0, 2560.0, 2560.0));
-			pattern1_drawinggeoilg.Brush    = pattern1;
+			var pattern1_geometrydrawing = new GeometryDrawing();
+			pattern1_geometrydrawing.Geometry = new RectangleGeometry(new Rect(0.0, 0.0, 2560.0, 2560.0));
+			pattern1_geometrydrawing.Brush    = pattern1;
 
-			var pattern1_drawingimage = new DrawingImage(pattern1_drawinggeoilg);
+			var pattern1_drawingimage = new DrawingImage(pattern1_geometrydrawing);
 			pattern1_drawingimage.Freeze();
 
 			_horizonBackGroundImage        = new ImageDrawing();
@@ -425,11 +425,11 @@ namespace LFSRecord2.View
 			_horizonBackGroundImage.Rect        = new System.Windows.Rect(0.0, 0.0, 2560.0, 2560.0);
 
 			// set dummy drawing image
-			var pattern0_drawinggeoilg = new GeometryDrawing();
-			pattern0_drawinggeoilg.Geometry = new RectangleGeometry(new Rect(0.0, 0.0, 2560.0, 2560.0));
-			pattern0_drawinggeoilg.Brush    = Brushes.Transparent;
+			var pattern0_geometrydrawing = new GeometryDrawing();
+			pattern0_geometrydrawing.Geometry = new RectangleGeometry(new Rect(0.0, 0.0, 2560.0, 2560.0));
+			pattern0_geometrydrawing.Brush    = Brushes.Transparent;
 
-			var pattern0_drawingimage = new DrawingImage(pattern0_drawinggeoilg);
+			var pattern0_drawingimage = new DrawingImage(pattern0_geometrydrawing);
 			pattern0_drawingimage.Freeze();
 			
 			_trackBitmapImage                = new ImageDrawing();
