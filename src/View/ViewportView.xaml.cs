@@ -384,18 +384,18 @@ namespace LFSRecord2.View
 		private void apply3DTransform()
 		{
 			_cam3D.FieldOfView            = WorldCam.FOV;
-			var tef                       = new Transform3DGroup();
+			var cameraTransform           = new Transform3DGroup();
 
-			tef.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0.0, 0.0, 2.0), WorldCam.Heading), WorldCam.PosX, -WorldCam.PosY, WorldCam.PosZ));
-			tef.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(2.0, 0.0, 0.0), -WorldCam.Pitch), WorldCam.PosX, -WorldCam.PosY, WorldCam.PosZ));
-			tef.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0.0, 2.0, 0.0), WorldCam.Roll), WorldCam.PosX, -WorldCam.PosY, WorldCam.PosZ));
-			tef.Children.Add(new TranslateTransform3D(-WorldCam.PosX, WorldCam.PosY, -WorldCam.PosZ));
+			cameraTransform.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0.0, 0.0, 2.0), WorldCam.Heading), WorldCam.PosX, -WorldCam.PosY, WorldCam.PosZ));
+			cameraTransform.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(2.0, 0.0, 0.0), -WorldCam.Pitch), WorldCam.PosX, -WorldCam.PosY, WorldCam.PosZ));
+			cameraTransform.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0.0, 2.0, 0.0), WorldCam.Roll), WorldCam.PosX, -WorldCam.PosY, WorldCam.PosZ));
+			cameraTransform.Children.Add(new TranslateTransform3D(-WorldCam.PosX, WorldCam.PosY, -WorldCam.PosZ));
 
-			_mgTrack.Transform                = tef;
+			_mgTrack.Transform                = cameraTransform;
 
 			foreach (ThreeD.Layer3DObject tempObj in _mvLayerObjects)
 			{
-				tempObj.LayerModelView.Transform = tef;
+				tempObj.LayerModelView.Transform = cameraTransform;
 			}
 		}
 
