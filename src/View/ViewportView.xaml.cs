@@ -464,8 +464,8 @@ namespace LFSRecord2.View
 				case CameraTypes.LookCamera :
 				{
 					var tempLayer     = (CompLayerLookCamera)LfsRecordController.project.GetActiveCameraLayer();
-					var currentPos    = (CompLayerPropertyPoint3D)tempLayer.Properties[0];
-					var currentLookAt = (CompLayerPropertyPoint3D)tempLayer.Properties[1];
+					var currentPos    = (CompLayerPropertyPoint3D)tempLayer.Properties[(int)CompLayerLookCamera.PropertyTypes.Position];
+					var currentLookAt = (CompLayerPropertyPoint3D)tempLayer.Properties[(int)CompLayerLookCamera.PropertyTypes.LookAt];
 
 					_origCam = new OrigCamState { Position = new Point3D(currentPos.CurrentXValue, currentPos.CurrentYValue, currentPos.CurrentZValue),
 					                              LookAt = new Point3D(currentLookAt.CurrentXValue, currentLookAt.CurrentYValue, currentLookAt.CurrentZValue) };
@@ -476,9 +476,9 @@ namespace LFSRecord2.View
 				case CameraTypes.FreeCamera :
 				{
 					var tempLayer       = (CompLayerFreeCamera)LfsRecordController.project.GetActiveCameraLayer();
-					var currentPos      = (CompLayerPropertyPoint3D)tempLayer.Properties[0];
-					var currentHeading  = (CompLayerPropertyDouble)tempLayer.Properties[2];
-					var currentPitch    = (CompLayerPropertyDouble)tempLayer.Properties[3];
+					var currentPos      = (CompLayerPropertyPoint3D)tempLayer.Properties[(int)CompLayerFreeCamera.PropertyTypes.Position];
+					var currentHeading  = (CompLayerPropertyDouble)tempLayer.Properties[(int)CompLayerFreeCamera.PropertyTypes.Heading];
+					var currentPitch    = (CompLayerPropertyDouble)tempLayer.Properties[(int)CompLayerFreeCamera.PropertyTypes.Pitch];
 
 					_origCam = new OrigCamState { Position = new Point3D(currentPos.CurrentXValue, currentPos.CurrentYValue, currentPos.CurrentZValue),
 					                              Heading = currentHeading.CurrentValue,
@@ -509,8 +509,8 @@ namespace LFSRecord2.View
 				case CameraTypes.LookCamera :
 				{
 					var tempLayer     = (CompLayerLookCamera)LfsRecordController.project.GetActiveCameraLayer();
-					var currentPos    = (CompLayerPropertyPoint3D)tempLayer.Properties[0];
-					var currentLookAt = (CompLayerPropertyPoint3D)tempLayer.Properties[1];
+					var currentPos    = (CompLayerPropertyPoint3D)tempLayer.Properties[(int)CompLayerLookCamera.PropertyTypes.Position];
+					var currentLookAt = (CompLayerPropertyPoint3D)tempLayer.Properties[(int)CompLayerLookCamera.PropertyTypes.LookAt];
 
 					var currentPos3D  = new Point3D(currentPos.CurrentXValue, currentPos.CurrentYValue, currentPos.CurrentZValue);
 
@@ -548,9 +548,9 @@ namespace LFSRecord2.View
 				case CameraTypes.FreeCamera :
 				{
 					var tempLayer       = (CompLayerFreeCamera)LfsRecordController.project.GetActiveCameraLayer();
-					var currentPos      = (CompLayerPropertyPoint3D)tempLayer.Properties[0];
-					var currentHeading  = (CompLayerPropertyDouble)tempLayer.Properties[2];
-					var currentPitch    = (CompLayerPropertyDouble)tempLayer.Properties[3];
+					var currentPos      = (CompLayerPropertyPoint3D)tempLayer.Properties[(int)CompLayerFreeCamera.PropertyTypes.Position];
+					var currentHeading  = (CompLayerPropertyDouble)tempLayer.Properties[(int)CompLayerFreeCamera.PropertyTypes.Heading];
+					var currentPitch    = (CompLayerPropertyDouble)tempLayer.Properties[(int)CompLayerFreeCamera.PropertyTypes.Pitch];
 					var currentPos3D    = new Point3D(currentPos.CurrentXValue, currentPos.CurrentYValue, currentPos.CurrentZValue);
 
 					if (_origCam.Position != currentPos3D)
