@@ -102,14 +102,14 @@ namespace LFSRecord2.View.ThreeD
         public void ApplyTransform()
         {
             CompLayerNull layer = (CompLayerNull)Layer;
-            Point3D nullPOI = new Point3D(((CompLayerPropertyPoint3D)layer.Properties[0]).CurrentXValue, ((CompLayerPropertyPoint3D)layer.Properties[0]).CurrentYValue, ((CompLayerPropertyPoint3D)layer.Properties[0]).CurrentZValue);
+            Point3D nullPOI = new Point3D(((CompLayerPropertyPoint3D)layer.Properties[(int)CompLayerNull.PropertyTypes.AnchorPoint]).CurrentXValue, ((CompLayerPropertyPoint3D)layer.Properties[(int)CompLayerNull.PropertyTypes.AnchorPoint]).CurrentYValue, ((CompLayerPropertyPoint3D)layer.Properties[(int)CompLayerNull.PropertyTypes.AnchorPoint]).CurrentZValue);
             Transform3DGroup t3DGroup = new Transform3DGroup();
             // Apply in reverse order
-            t3DGroup.Children.Add(new ScaleTransform3D(((CompLayerPropertyPoint3D)layer.Properties[2]).CurrentXValue, ((CompLayerPropertyPoint3D)layer.Properties[2]).CurrentYValue, ((CompLayerPropertyPoint3D)layer.Properties[2]).CurrentZValue, nullPOI.X, nullPOI.Y, nullPOI.Z));
-            t3DGroup.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 2, 0), ((CompLayerPropertyDouble)layer.Properties[5]).CurrentValue), nullPOI.X, nullPOI.Y, nullPOI.Z));
-            t3DGroup.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 0, 2), -((CompLayerPropertyDouble)layer.Properties[6]).CurrentValue), nullPOI.X, nullPOI.Y, nullPOI.Z));
-            t3DGroup.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(2, 0, 0), ((CompLayerPropertyDouble)layer.Properties[4]).CurrentValue), nullPOI.X, nullPOI.Y, nullPOI.Z));
-            t3DGroup.Children.Add(new TranslateTransform3D(((CompLayerPropertyPoint3D)layer.Properties[1]).CurrentXValue - nullPOI.X, -((CompLayerPropertyPoint3D)layer.Properties[1]).CurrentYValue - nullPOI.Y, ((CompLayerPropertyPoint3D)layer.Properties[1]).CurrentZValue - nullPOI.Z));
+            t3DGroup.Children.Add(new ScaleTransform3D(((CompLayerPropertyPoint3D)layer.Properties[(int)CompLayerNull.PropertyTypes.Scale]).CurrentXValue, ((CompLayerPropertyPoint3D)layer.Properties[(int)CompLayerNull.PropertyTypes.Scale]).CurrentYValue, ((CompLayerPropertyPoint3D)layer.Properties[(int)CompLayerNull.PropertyTypes.Scale]).CurrentZValue, nullPOI.X, nullPOI.Y, nullPOI.Z));
+            t3DGroup.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 2, 0), ((CompLayerPropertyDouble)layer.Properties[(int)CompLayerNull.PropertyTypes.YRotation]).CurrentValue), nullPOI.X, nullPOI.Y, nullPOI.Z));
+            t3DGroup.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 0, 2), -((CompLayerPropertyDouble)layer.Properties[(int)CompLayerNull.PropertyTypes.ZRotation]).CurrentValue), nullPOI.X, nullPOI.Y, nullPOI.Z));
+            t3DGroup.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(2, 0, 0), ((CompLayerPropertyDouble)layer.Properties[(int)CompLayerNull.PropertyTypes.XRotation]).CurrentValue), nullPOI.X, nullPOI.Y, nullPOI.Z));
+            t3DGroup.Children.Add(new TranslateTransform3D(((CompLayerPropertyPoint3D)layer.Properties[(int)CompLayerNull.PropertyTypes.Position]).CurrentXValue - nullPOI.X, -((CompLayerPropertyPoint3D)layer.Properties[(int)CompLayerNull.PropertyTypes.Position]).CurrentYValue - nullPOI.Y, ((CompLayerPropertyPoint3D)layer.Properties[(int)CompLayerNull.PropertyTypes.Position]).CurrentZValue - nullPOI.Z));
             
             LayerModelGeometry.Transform = t3DGroup;
         }
